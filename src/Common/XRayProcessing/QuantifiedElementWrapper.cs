@@ -1,0 +1,14 @@
+using Fei.Applications.NanoMineral.BasicTypes.Models;
+
+namespace Fenvaza.Garvodor.Common
+{
+    public class QuantifiedElementWrapper : IQuantifiedElementWrapper
+    {
+        public QuantifiedElement QuantifiedElement { get; }
+
+        public QuantifiedElementWrapper(QuantifiedElement quantifiedElement)
+        {
+            QuantifiedElement = quantifiedElement;
+        }
+    }
+}

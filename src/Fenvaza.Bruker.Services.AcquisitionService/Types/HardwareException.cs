@@ -1,0 +1,15 @@
+using System;
+
+namespace Fenvaza.Bruker.Services.AcquisitionService.Types
+{
+    public class HardwareException : Exception
+    {
+        public HardwareException(string message) : base(message)
+        {
+        }
+
+        public HardwareException(string message, Exception innerException) : base(message, innerException)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using Fei.Applications.NanoMineral.BasicTypes;
+
+namespace Fenvaza.Bruker.Common
+{
+    public interface IClassificationResult
+    {
+        SolidSolutionName SolidSolutionName { get; }
+
+        bool IsUnknown { get; }
+    }
+}

@@ -1,0 +1,10 @@
+using Fei.Applications.NanoMineral.BasicTypes.Models;
+
+namespace Fenvaza.Bruker.Common
+{
+    public interface IQuantifiedElementWrapper
+
+    {
+        QuantifiedElement QuantifiedElement { get; }
+    }
+}

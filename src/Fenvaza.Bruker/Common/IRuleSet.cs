@@ -1,0 +1,11 @@
+using System;
+
+namespace Fenvaza.Bruker.Common
+{
+    public interface IRuleSet
+    {
+        Guid MineralId { get; }
+
+        int? LongAcquisitionMinimumPhotons { get; }
+    }
+}

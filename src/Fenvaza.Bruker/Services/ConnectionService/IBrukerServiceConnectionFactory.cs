@@ -1,0 +1,7 @@
+namespace Fenvaza.Bruker.Services.ConnectionService
+{
+    public interface IBrukerServiceConnectionFactory
+    {
+        IBrukerServiceConnection CreateBrukerServiceConnection(string connectionPoint);
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using Fenvaza.Garvodor.Services.ConfigurationService;
+using Fenvaza.Garvodor.Services.ServiceContainer;
+using NUnit.Framework;
+using Rhino.Mocks;
+
+namespace Fenvaza.Garvodor.Services.LoggingService
+{
+    [TestFixture]
+    public class GarvodorServiceLogCallbackTests
+    {
+        private IServiceLocator garvodorServicesStub;
+        private IConfigurationService configurationServiceStub;
+        private ILoggingService loggingServiceStub;
+        private GarvodorServiceLogCallback logCallBackUnderTest;
+
+        public GarvodorServiceLogCallbackTests()
+        {
+            FenvazaServices.SetLocationProvider(() => garvodorServicesStub);
+        }
+
+        [SetUp]
+        public void SetUp()
+        {
+            garvodorServicesStub = MockRepository.GenerateStub<IServiceLocator>();
+            configurationServiceStub = MockRepository.GenerateStub<IConfigurationService>();
+            garvodorServicesStub.Stub(b => b.GetService<IConfigurationService>()).Return(configurationServiceStub);
+            loggingServiceStub = MockRepository.GenerateStub<ILoggingService>();
+            garvodorServicesStub.Stub(b => b.GetService<ILoggingService>()).Return(loggingServiceStub);
+            logCallBackUnderTest = new GarvodorServiceLogCallback();
+        }
+
+        [TearDown]
+        public void TearDown()
+        {
+            logCallBackUnderTest = null;
+            configurationServiceStub = null;
+            garvodorServicesStub = null;
+        }
+
+        [Test]
+        public void DontLogInfoWhenConfigOff()
+        {
+            configurationServiceStub.Stub(c => c.LogServiceInfoMessages).Return(false);
+            var infoLogCallMade = false;
+            loggingServiceStub.Stub(l => l.LogInfo(Arg<string>.Is.Anything, Arg<string>.Is.Anything)).WhenCalled(p => infoLogCallMade = true);
+
+            logCallBackUnderTest.OnInfo("test message", "unit tests");
+
+            Assert.IsFalse(infoLogCallMade, "Log info call should not have been made when configuration set to ignore info calls.");
+        }
+
+        [Test]
+        public void LogInfoWhenConfigOn()
+        {
+            configurationServiceStub.Stub(c => c.LogServiceInfoMessages).Return(true);
+            var infoLogCallMade = false;
+            loggingServiceStub.Stub(l => l.LogInfo(Arg<string>.Is.Anything, Arg<string>.Is.Anything)).WhenCalled(p => infoLogCallMade = true);
+
+            logCallBackUnderTest.OnInfo("test message", "unit tests");
+
+            Assert.IsTrue(infoLogCallMade, "Log info call should have been made when configuration set to listen.");
+        }
+
+        [Test]
+        public void LogWarningsWhenConfigOff()
+        {
+            configurationServiceStub.Stub(c => c.LogServiceInfoMessages).Return(false);
+            var warnLogCallMade = false;
+            loggingServiceStub.Stub(l => l.LogWarning(Arg<string>.Is.Anything, Arg<Exception>.Is.Anything, Arg<string>.Is.Anything)).WhenCalled(p => warnLogCallMade = true);
+
+            logCallBackUnderTest.OnWarn("test message", new Exception("test exception"), "unit tests");
+
+            Assert.IsTrue(warnLogCallMade, "Warnings should still be logged even if logging config is off.");
+        }
+
+        [Test]
+        public void LogErrirsWhenConfigOff()
+        {
+            configurationServiceStub.Stub(c => c.LogServiceInfoMessages).Return(false);
+            var errorLogCallMade = false;
+            loggingServiceStub.Stub(l => l.LogError(Arg<string>.Is.Anything, Arg<Exception>.Is.Anything, Arg<string>.Is.Anything)).WhenCalled(p => errorLogCallMade = true);
+
+            logCallBackUnderTest.OnError("test message", new Exception("test exception"), "unit tests");
+
+            Assert.IsTrue(errorLogCallMade, "Errors should still be logged even if logging config is off.");
+        }
+    }
+}

@@ -1,0 +1,81 @@
+using System;
+using Fenvaza.Garvodor.Services;
+using Fenvaza.Garvodor.Services.ConnectionService;
+using Fenvaza.Garvodor.Services.DatasetService;
+using Fenvaza.Garvodor.Services.LoggingService;
+using Fenvaza.Garvodor.Services.PerformanceLoggingService;
+using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Garvodor.Services.SettingsService;
+using Fenvaza.Garvodor.SettingsModel;
+using Fenvaza.Interface;
+using Fenvaza.Interface.Dataset;
+using Fenvaza.Interface.Log;
+using NUnit.Framework;
+using Rhino.Mocks;
+
+namespace Fenvaza.Garvodor.FenvazaModel
+{
+    [TestFixture]
+    public class FenvazaTests : IFenvazaTests
+    {
+        public FenvazaTests()
+        {
+            WindsorSetup();
+        }
+
+        private void WindsorSetup()
+        {
+            FenvazaServices.SetLocationProvider(() => serviceLocatorStub);
+        }
+
+        [ThreadStatic]
+        private static IServiceLocator serviceLocatorStub;
+        
+        private IConnectionService connectionServiceStub;
+        
+        private IDatasetService datasetService;
+        
+        protected override IFenvaza CreateFenvaza()
+        {
+            serviceLocatorStub = MockRepository.GenerateStub<IServiceLocator>();
+            connectionServiceStub = MockRepository.GenerateMock<IConnectionService>();
+            serviceLocatorStub
+                .Stub(i => i.GetService<IConnectionService>())
+                .Return(connectionServiceStub);
+            connectionServiceStub
+                .Stub(x => x.ConnectionStatusMessage)
+                .Return("soemthing went wrong!!!!!!!!!!!!!!!");
+            serviceLocatorStub
+                .Stub(i => i.GetService<ILoggingService>())
+                .Return(MockRepository.GenerateMock<ILoggingService>());
+            serviceLocatorStub
+                .Stub(i => i.GetService<IPerformanceLoggingService>())
+                .Return(MockRepository.GenerateMock<IPerformanceLoggingService>());
+            serviceLocatorStub
+                .Stub(i => i.GetService<ISettingsService>())
+                .Return(MockRepository.GenerateMock<ISettingsService>());
+
+            datasetService = MockRepository.GenerateMock<IDatasetService>();
+            var workspace = "workspace"; 
+            var garvodorDataset = new DatasetModel.Dataset(workspace);
+            datasetService
+                .Stub(i => i.CreateNewDataset(workspace))
+                .Return(garvodorDataset);
+            datasetService
+                .Stub(i => i.GetExistingDataset(garvodorDataset.Id, workspace))
+                .Return(new DatasetModel.Dataset(garvodorDataset.Id, workspace));
+            serviceLocatorStub
+                .Stub(i => i.GetService<IDatasetService>())
+                .Return(datasetService);
+            
+            return new Fenvaza(applicationLoggerStub);
+        }
+        
+        [TearDown]
+        public void TearDown()
+        {
+            base.TearDown();
+            FenvazaServices.Dispose();
+        }
+    }
+}

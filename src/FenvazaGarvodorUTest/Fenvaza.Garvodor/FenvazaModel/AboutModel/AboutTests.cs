@@ -1,0 +1,39 @@
+using Fenvaza.Garvodor.Services.ConnectionService;
+using Fenvaza.Garvodor.Services.LoggingService;
+using Fenvaza.Garvodor.Services.PerformanceLoggingService;
+using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Interface;
+using Fenvaza.Interface.About;
+using NUnit.Framework;
+using Rhino.Mocks;
+using System;
+
+namespace Fenvaza.Garvodor.FenvazaModel.AboutModel
+{
+    [TestFixture]
+    public class AboutTests : IAboutTests
+    {
+        // services mock
+        [ThreadStatic]
+        private static IServiceLocator serviceLocatorStub;
+
+        public AboutTests() 
+        {
+            Services.FenvazaServices.SetLocationProvider(() => 
+            {
+                return serviceLocatorStub;
+            });
+        }
+
+        protected override IFenvaza CreateFenvaza() 
+        {
+            serviceLocatorStub = MockRepository.GenerateStub<IServiceLocator>();
+            
+            serviceLocatorStub.Stub(i => i.GetService<IConnectionService>()).Return(MockRepository.GenerateMock<IConnectionService>());
+            serviceLocatorStub.Stub(i => i.GetService<ILoggingService>()).Return(MockRepository.GenerateMock<ILoggingService>());
+            serviceLocatorStub.Stub(i => i.GetService<IPerformanceLoggingService>()).Return(MockRepository.GenerateMock<IPerformanceLoggingService>());
+            return new Fenvaza(applicationLoggerStub);
+        }
+        
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+using System.Drawing;
+
+namespace Fenvaza.Garvodor.Services.DatabaseService.Types
+{
+    public class XrayIOIdentifier
+    {
+        public Guid TileSetGuid { get; }
+        public Point Tile { get; }
+
+        public XrayIOIdentifier(Guid tileSetGuid, Point tile)
+        {
+            TileSetGuid = tileSetGuid;
+            Tile = tile;
+        }
+    }
+}

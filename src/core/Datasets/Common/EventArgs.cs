@@ -1,0 +1,17 @@
+using System;
+
+namespace Fenvaza.Garvodor.Common {
+    public class EventArgs<T> : System.EventArgs {
+        T data;
+
+        public T Data {
+            get {
+                return this.data;
+            }
+        }
+
+        public EventArgs(T data) {
+            this.data = data;
+        }
+    }
+}

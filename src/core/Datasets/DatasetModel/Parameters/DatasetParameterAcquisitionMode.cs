@@ -1,0 +1,68 @@
+using Fenvaza.Interface.Dataset.Parameters;
+using Fenvaza.Garvodor.Services.ScanMapService;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+{
+    public class DatasetParameterAcquisitionMode : DatasetParameter, IAcquisitionMode
+    {
+        public string Value {
+            get { return GetConfig().AcquisitionMode; }
+            set
+            {
+                var currentConfig = GetConfig();
+                currentConfig.AcquisitionMode = value;
+                SetConfig(currentConfig);
+                ValidateAcquisitionMode();
+            }
+        }
+
+        private readonly List<string> acquistionModes = new List<string>() { "Grid", "Centroid (beta)" };
+
+        public DatasetParameterAcquisitionMode(Guid id) : base(id)
+        {
+            IsAvailable = true;
+            IsValid = true;
+            IsValidHint = string.Empty;
+        }
+
+        public IList<string> GetAvailableAcquisitionModes()
+        {
+            return acquistionModes;
+        }
+
+        public ScanMode GetValueAsScanMode()
+        {
+            switch (Value)
+            {
+                case "Grid":
+                    return ScanMode.Grid;
+                case "Centroid (beta)":
+                    return ScanMode.Centroid;
+            }
+
+            throw new NotImplementedException("not scan mode implemented for acquisition mode " + Value);
+        }
+
+        private void ValidateAcquisitionMode()
+        {
+            var isValidAcquisitionMode = acquistionModes.Contains(Value, StringComparer.CurrentCultureIgnoreCase);
+            if (!isValidAcquisitionMode)
+            {
+                IsValidHint = "Invalid acquisition mode. Available modes:\n";
+                foreach (var acquisitionMode in acquistionModes)
+                {
+                    IsValidHint += "    " + acquisitionMode + "\n";
+                }
+                IsValid = false;
+            }
+            else
+            {
+                IsValidHint = null;
+                IsValid = true;
+            }
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using Fenvaza.Interface.Dataset.Parameters;
+using System;
+
+namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+{
+    public class DatasetParameterProcessingRecipe : DatasetParameter, IProcessingRecipe
+    {
+        public string Value {
+            get { return GetConfig().ProcessingRecipe; }
+            set
+            {
+                var currentConfig = GetConfig();
+                currentConfig.ProcessingRecipe = value;
+                SetConfig(currentConfig);
+                ValidaProcessingRecipSize();
+            }
+        }
+
+        public DatasetParameterProcessingRecipe(Guid id) : base(id)
+        {
+            IsAvailable = true;
+            IsValid = true;
+            IsValidHint = string.Empty;
+        }
+
+        private void ValidaProcessingRecipSize()
+        {
+        }
+    }
+}
