@@ -1,11 +1,11 @@
-using Fenvaza.Garvodor.Services.ClassificationService.Types;
-using Fenvaza.Garvodor.Services.XRayCollectionService.Types;
+using Fenvaza.Bruker.Services.ClassificationService.Types;
+using Fenvaza.Bruker.Services.XRayCollectionService.Types;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 
-namespace Fenvaza.Garvodor.Services.ClassificationService
+namespace Fenvaza.Bruker.Services.ClassificationService
 {
     public interface IClassificationService
     {

@@ -1,4 +1,4 @@
-namespace Fenvaza.Garvodor.Services.TokenAuthorizationService
+namespace Fenvaza.Bruker.Services.TokenAuthorizationService
 {
     /// <summary>
     /// The main interface for the token authorization service

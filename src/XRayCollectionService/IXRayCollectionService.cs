@@ -1,9 +1,9 @@
-using Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies;
-using Fenvaza.Garvodor.Services.XRayCollectionService.Types;
+using Fenvaza.Bruker.Services.ScanMapService.ScanStrategies;
+using Fenvaza.Bruker.Services.XRayCollectionService.Types;
 using System;
 using System.Collections.Generic;
 
-namespace Fenvaza.Garvodor.Services.XRayCollectionService
+namespace Fenvaza.Bruker.Services.XRayCollectionService
 {
     public interface IXRayCollectionService
     {

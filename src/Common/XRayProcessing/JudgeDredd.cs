@@ -1,4 +1,4 @@
-using Fenvaza.Garvodor.Services;
+using Fenvaza.Bruker.Services;
 using Fei.Applications.NanoMineral.BasicTypes.MineralDatabase;
 using Fei.Applications.NanoMineral.Database;
 using Fei.Applications.NanoMineral.Database.MineralReferenceData;
@@ -9,8 +9,9 @@ using NanoMineralModel.SampleProperties;
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using LoggingService = Fenvaza.Bruker.Services.LoggingService;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class JudgeDredd : ILongCountMineralJudge, IDisposable
     {

@@ -7,7 +7,7 @@ using System.Linq;
 using NanoMineralModel.SampleProperties;
 using Fenvaza.Interface.Dataset.Parameters;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class LongCountMineralJudgeFactory : ILongCountMineralJudgeFactory
     {

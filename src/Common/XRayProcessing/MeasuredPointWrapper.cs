@@ -1,9 +1,9 @@
-using Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies;
+using Fenvaza.Bruker.Services.ScanMapService.ScanStrategies;
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using System.Drawing;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class MeasuredPointWrapper : IMeasuredPointWrapper
     {

@@ -1,7 +1,7 @@
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class MeasuredSpectrumFactory : IMeasuredSpectrumFactory
     {

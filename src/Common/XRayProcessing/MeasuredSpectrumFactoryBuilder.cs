@@ -1,6 +1,6 @@
 using Fei.Applications.NanoMineral.BasicTypes;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class MeasuredSpectrumFactoryBuilder : IMeasuredSpectrumFactoryBuilder
     {

@@ -3,7 +3,7 @@ using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.XrayAnalysis;
 using Fei.XrayAnalysis.NanoMineralAnalysis;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class NanoMineralAnalyserFactory : INanoMineralAnalyserFactory
     {

@@ -1,7 +1,7 @@
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using System;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class NanominMineralRuleSet : IRuleSet
     {

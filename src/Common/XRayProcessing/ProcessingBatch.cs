@@ -1,11 +1,11 @@
-using GarvodorService.Interface.Types;
-using Fenvaza.Garvodor.Services.AcquisitionService.Types;
-using Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies;
+using BrukerService.Interface.Types;
+using Fenvaza.Bruker.Services.AcquisitionService.Types;
+using Fenvaza.Bruker.Services.ScanMapService.ScanStrategies;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     /// <summary>
     /// Class to wrap data collected and allow it to be processed in a batch.

@@ -1,6 +1,6 @@
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class QuantifiedElementWrapper : IQuantifiedElementWrapper
     {

@@ -1,19 +1,19 @@
 using System;
-using Fenvaza.Garvodor.Services;
-using Fenvaza.Garvodor.Services.ConnectionService;
-using Fenvaza.Garvodor.Services.DatasetService;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.PerformanceLoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
-using Fenvaza.Garvodor.Services.SettingsService;
-using Fenvaza.Garvodor.SettingsModel;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.ConnectionService;
+using Fenvaza.Bruker.Services.DatasetService;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.PerformanceLoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.SettingsService;
+using Fenvaza.Bruker.SettingsModel;
 using Fenvaza.Interface;
 using Fenvaza.Interface.Dataset;
 using Fenvaza.Interface.Log;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.FenvazaModel
+namespace Fenvaza.Bruker.FenvazaModel
 {
     [TestFixture]
     public class FenvazaTests : IFenvazaTests

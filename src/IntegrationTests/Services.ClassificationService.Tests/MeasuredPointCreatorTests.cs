@@ -3,11 +3,11 @@ using System.Drawing;
 using NUnit.Framework;
 using Rhino.Mocks;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
-using Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies;
-using Fenvaza.Garvodor.Services.XRayCollectionService.Types;
-using GarvodorService.Interface.Types;
+using Fenvaza.Bruker.Services.ScanMapService.ScanStrategies;
+using Fenvaza.Bruker.Services.XRayCollectionService.Types;
+using BrukerService.Interface.Types;
 
-namespace Fenvaza.Garvodor.Services.ClassificationService.Types
+namespace Fenvaza.Bruker.Services.ClassificationService.Types
 {
     [TestFixture]
     public class MeasuredPointCreatorTests

@@ -1,4 +1,4 @@
-namespace Fenvaza.Garvodor.Services.ClassificationService.Types
+namespace Fenvaza.Bruker.Services.ClassificationService.Types
 {
     public class ClassificationCalibrationSettings
     {

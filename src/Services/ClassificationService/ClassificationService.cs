@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
-using Fenvaza.Garvodor.Services.ClassificationService.Types;
-using Fenvaza.Garvodor.Services.DatabaseService;
-using Fenvaza.Garvodor.Services.DatabaseService.Types;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.XRayCollectionService.Types;
+using Fenvaza.Bruker.Services.ClassificationService.Types;
+using Fenvaza.Bruker.Services.DatabaseService;
+using Fenvaza.Bruker.Services.DatabaseService.Types;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.XRayCollectionService.Types;
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using Point = System.Drawing.Point;
 
-namespace Fenvaza.Garvodor.Services.ClassificationService
+namespace Fenvaza.Bruker.Services.ClassificationService
 {
     public class ClassificationService : IClassificationService
     {

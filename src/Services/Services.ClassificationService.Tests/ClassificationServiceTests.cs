@@ -1,20 +1,20 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using GarvodorService.Interface.Types;
-using Fenvaza.Garvodor.Services.ClassificationService.Types;
-using Fenvaza.Garvodor.Services.DatabaseService;
-using Fenvaza.Garvodor.Services.DatabaseService.Types;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies;
-using Fenvaza.Garvodor.Services.ServiceContainer;
-using Fenvaza.Garvodor.Services.XRayCollectionService.Types;
+using BrukerService.Interface.Types;
+using Fenvaza.Bruker.Services.ClassificationService.Types;
+using Fenvaza.Bruker.Services.DatabaseService;
+using Fenvaza.Bruker.Services.DatabaseService.Types;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.ScanMapService.ScanStrategies;
+using Fenvaza.Bruker.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.XRayCollectionService.Types;
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.Services.ClassificationService
+namespace Fenvaza.Bruker.Services.ClassificationService
 {
     [TestFixture]
     public class ClassificationServiceTests

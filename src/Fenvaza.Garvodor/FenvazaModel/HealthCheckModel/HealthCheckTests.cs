@@ -1,14 +1,14 @@
 using System;
-using Fenvaza.Garvodor.Services;
-using Fenvaza.Garvodor.Services.ConnectionService;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.PerformanceLoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.ConnectionService;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.PerformanceLoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using Fenvaza.Interface;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.FenvazaModel.HealthCheckModel
+namespace Fenvaza.Bruker.FenvazaModel.HealthCheckModel
 {
     [TestFixture]
     public class HealthCheckTests : Interface.HealthCheck.IHealthCheckTests

@@ -1,6 +1,6 @@
 using NUnit.Framework;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class ManualTestAttribute : CategoryAttribute
     {

@@ -1,11 +1,11 @@
-using Fenvaza.Garvodor.Services;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.PerformanceLoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.PerformanceLoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public abstract class TestBaseClass
     {

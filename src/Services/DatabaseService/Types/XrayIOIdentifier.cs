@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 
-namespace Fenvaza.Garvodor.Services.DatabaseService.Types
+namespace Fenvaza.Bruker.Services.DatabaseService.Types
 {
     public class XrayIOIdentifier
     {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Fenvaza.Garvodor.Common {
+namespace Fenvaza.Bruker.Common {
     public class EventArgs<T> : System.EventArgs {
         T data;
 

@@ -31,8 +31,7 @@ namespace Fenvaza.Bruker.Services.ConnectionService
             configurationService = MockRepository.GenerateStub<IConfigurationService>();
             serviceLocatorStub.Stub(s => s.GetService<IConfigurationService>()).Return(configurationService);
 
-            configurationService.Stub(c => c.BrukerPcIp).Return("192.168.0.3");
-            configurationService.Stub(c => c.SpcIp).Return("192.168.0.2");
+            configurationService.Stub(c => c.BrukerServiceHostIPs).Return(new[] { "127.0.0.1" });
         }
 
         private IBrukerServiceConnection StubFullyConnectedBrukerConnection()

@@ -21,19 +21,6 @@ using ScanMapImage = Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.ScanM
 
 namespace Fenvaza.Bruker.Services.ScanMapService
 {
-    public class FoundGrainsResults
-    {
-        public Dictionary<IParticleFragment<byte>, List<GrainRegion>> FragmentsAndGrainsLut { get; }
-
-        public IParticlesSeparationParams ParticlesSeparationParams { get; }
-
-        public FoundGrainsResults(Dictionary<IParticleFragment<byte>, List<GrainRegion>> fragmentsAndGrains, IParticlesSeparationParams particlesSeparationParams)
-        {
-            FragmentsAndGrainsLut = fragmentsAndGrains;
-            ParticlesSeparationParams = particlesSeparationParams;
-        }
-    }
-
     [TestFixture]
     public class ScanMapServiceTests
     {
@@ -84,9 +71,9 @@ namespace Fenvaza.Bruker.Services.ScanMapService
             serviceLocatorStub.Stub(i => i.GetService<ILoggingService>()).Return(MockRepository.GenerateMock<ILoggingService>());
             serviceLocatorStub.Stub(i => i.GetService<IPerformanceLoggingService>()).Return(MockRepository.GenerateMock<IPerformanceLoggingService>());
 
-            scanMapService = new ScanMapService();
             configurationServiceStub = MockRepository.GenerateStub<IConfigurationService>();
             configurationServiceStub.Stub(c => c.MinimumGrainSizeInMicrons).Return(3);
+            scanMapService = new ScanMapService(configurationServiceStub);
 
             serviceLocatorStub.Stub(s => s.GetService<IConfigurationService>()).Return(configurationServiceStub);
         }
@@ -160,26 +147,6 @@ namespace Fenvaza.Bruker.Services.ScanMapService
         [Test]
         [ManualTest]
         [Ignore("Produces different results when run in parallel with other scanmap tests")]
-        public virtual void HybridMapHasCorrectLocationCount()
-        {
-            var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "testBSEparticle.tif")));
-            var cancellationToken = new CancellationTokenSource().Token;
-            var scanMapSettings = new ScanMapSettings
-            {
-                ScanMode = ScanMode.Hybrid,
-                BackgroundBse = 0.25,
-                PixelsPerMicron = 1.0,
-                Resolution = new System.Drawing.Size(bitmap.Width, bitmap.Height),
-                XRaySpacingInMicrometers = 4.0,
-                GrainSizeInMicrons = 20.0
-            };
-            var scanMap = scanMapService.GetScanMap(bitmap, scanMapSettings, cancellationToken, null);
-            Assert.AreEqual(252, scanMap.Locations.Count);
-        }
-
-        [Test]
-        [ManualTest]
-        [Ignore("Produces different results when run in parallel with other scanmap tests")]
         public virtual void CentroidMapProducesExpectedImage()
         {
             var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "testBSEImage3.tif")));
@@ -197,33 +164,6 @@ namespace Fenvaza.Bruker.Services.ScanMapService
             AreImagesSame(Cv2.ImRead(pathToExpectedOutput, ImreadModes.Unchanged), scanMap.ScanMapImages[0].Image);
         }
 
-        [Test]
-        [ManualTest]
-        [Ignore("Produces different results when run in parallel with other scanmap tests")]
-        public virtual void HybridMapProducesExpectedImage()
-        {
-            var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "testBSEparticle.tif")));
-            var cancellationToken = new CancellationTokenSource().Token;
-            var scanMapSettings = new ScanMapSettings
-            {
-                ScanMode = ScanMode.Hybrid,
-                BackgroundBse = 0.25,
-                PixelsPerMicron = 1.0,
-                Resolution = new System.Drawing.Size(bitmap.Width, bitmap.Height),
-                XRaySpacingInMicrometers = 4.0,
-                GrainSizeInMicrons = 20.0
-            };
-            var scanMap = scanMapService.GetScanMap(bitmap, scanMapSettings, cancellationToken, null);
-            Assert.AreEqual(3, scanMap.ScanMapImages.Count, "Expected 3 image results from scan map for hybrid mode.");
-
-
-            string pathToExpectedOutput = string.Concat(Path.Combine(testImagedir, "hybrid_expected_centroids"), ".tif");
-            AreImagesSame(Cv2.ImRead(pathToExpectedOutput, ImreadModes.Unchanged), scanMap.ScanMapImages[0].Image);
-            string pathToExpectedOutput1 = string.Concat(Path.Combine(testImagedir, "hybrid_expected_gridInput"), ".tif");
-            AreImagesSame(Cv2.ImRead(pathToExpectedOutput1, ImreadModes.Unchanged), scanMap.ScanMapImages[1].Image);
-            string pathToExpectedOutput2 = string.Concat(Path.Combine(testImagedir, "hybrid_expected_gridresult"), ".tif");
-            AreImagesSame(Cv2.ImRead(pathToExpectedOutput2, ImreadModes.Unchanged), scanMap.ScanMapImages[2].Image);
-        }
         private void AreImagesSame(OpenCvSharp.Mat expectedImage, OpenCvSharp.Mat image)
         {
             Assert.AreEqual(expectedImage.Rows, image.Rows);

@@ -1,5 +1,4 @@
 using Fenvaza.Bruker.FenvazaModel.AboutModel;
-using Fenvaza.Bruker.FenvazaModel.CommonCommands;
 using Fenvaza.Bruker.FenvazaModel.DatasetModel;
 using Fenvaza.Bruker.FenvazaModel.HealthCheckModel;
 using Fenvaza.Bruker.Services.AcquisitionService;

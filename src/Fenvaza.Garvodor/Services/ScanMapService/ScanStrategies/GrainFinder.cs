@@ -8,14 +8,14 @@ using ClassifiedResult.Interface.Particles;
 using ClassifiedResult.Types.Particles;
 using Emgu.CV;
 using Emgu.CV.Structure;
-using Fenvaza.Garvodor.Common;
-using Fenvaza.Garvodor.Services.ConfigurationService;
-using Fenvaza.Garvodor.Services.LoggingService;
+using Fenvaza.Bruker.Common;
+using Fenvaza.Bruker.Services.ConfigurationService;
+using Fenvaza.Bruker.Services.LoggingService;
 using ImageProcessing.MaskProcessing;
 using ImageProcessing.ParticleProcessing;
 using EventArgs = System.EventArgs;
 
-namespace Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies
+namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies
 {
     public class GrainFinder
     {

@@ -5,7 +5,7 @@ using System.Linq;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using NUnit.Framework;
 
-namespace Fenvaza.Garvodor.Services.ImageCreationService
+namespace Fenvaza.Bruker.Services.ImageCreationService
 {
     public class ElementImageDrawerTests
     {
@@ -107,7 +107,7 @@ namespace Fenvaza.Garvodor.Services.ImageCreationService
             foreach (var element in elementDrawingRectangles)
             {
                 // Get the dimensions for the area in which the element exists
-                var rectangleToDrawPixel = element.MeasuredSpectrum.RepresentedRegion;
+                var rectangleToDrawPixel = element.MeasuredPoint.RepresentedRegion;
                 for (int x = 0; x < rectangleToDrawPixel.Width; x++)
                 {
                     for (int y = 0; y < rectangleToDrawPixel.Height; y++)

@@ -1,8 +1,8 @@
-using Fenvaza.Garvodor.Services.AcquisitionService;
-using Fenvaza.Garvodor.Services.AcquisitionService.Acquisition;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.PerformanceLoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.AcquisitionService;
+using Fenvaza.Bruker.Services.AcquisitionService.Acquisition;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.PerformanceLoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using Fenvaza.Interface.Dataset;
 using Fenvaza.Interface.Dataset.Parameters;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
@@ -14,7 +14,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 
-namespace Fenvaza.Garvodor.Services.ImageCreationService
+namespace Fenvaza.Bruker.Services.ImageCreationService
 {
     [TestFixture]
     public class ImageCreationServiceTests
@@ -46,9 +46,9 @@ namespace Fenvaza.Garvodor.Services.ImageCreationService
             imagesToRemove = new List<string>();
 
             // Stub out x-ray info
-            var xRayDbContext = MockRepository.GenerateStub<IXRayDbContext>();
+            var mreDbContext = MockRepository.GenerateStub<IMreDbContext>();
             mineralReferenceDbContextFactoryStub = MockRepository.GenerateStub<IMineralReferenceDbContextFactory>();
-            mineralReferenceDbContextFactoryStub.Stub(mre => mre.Connect(Arg<DbConnectMode>.Is.Anything)).Return(xRayDbContext);
+            mineralReferenceDbContextFactoryStub.Stub(mre => mre.Connect(Arg<DbConnectMode>.Is.Anything)).Return(mreDbContext);
             serviceLocatorStub.Stub(i => i.GetService<IMineralReferenceDbContextFactory>()).Return(mineralReferenceDbContextFactoryStub);
         }
 
@@ -85,7 +85,7 @@ namespace Fenvaza.Garvodor.Services.ImageCreationService
             var quantifiedElements = new List<QuantifiedElement> { quantifiedElement1, quantifiedElement2 };
 
             // Act
-            imageCreationService = new ImageCreationService(assertCreatePixelMap: true);
+            imageCreationService = new ImageCreationService(initializeSynchornously: true);
             var results = imageCreationService.CreateImages(parameters, quantifiedElements, datasetParameters);
 
             // Assert that there are results
@@ -117,7 +117,7 @@ namespace Fenvaza.Garvodor.Services.ImageCreationService
             var quantifiedElements = new List<QuantifiedElement> { quantifiedElement1, quantifiedElement2 };
 
             // Act
-            imageCreationService = new ImageCreationService(assertCreatePixelMap: true);
+            imageCreationService = new ImageCreationService(initializeSynchornously: true);
             var results = imageCreationService.CreateImages(parameters, quantifiedElements, datasetParameters);
 
             // Assert
@@ -164,13 +164,13 @@ namespace Fenvaza.Garvodor.Services.ImageCreationService
 
         private IAcquisitionParameters CreateAcquisitionParametersStub(int x, int y, int z)
         {
-            string GarvodorSimulationData = Path.Combine(TestContext.CurrentContext.TestDirectory, "GarvodorSimulator", "GarvodorSimulationData", "EdsTileSet") + Path.DirectorySeparatorChar;
+            string BrukerSimulationData = Path.Combine(TestContext.CurrentContext.TestDirectory, "BrukerSimulator", "BrukerSimulationData", "EdsTileSet") + Path.DirectorySeparatorChar;
 
             var acquisitionParameters = MockRepository.GenerateStub<IAcquisitionParameters>();
             acquisitionParameters.X = x;
             acquisitionParameters.Y = y;
             acquisitionParameters.Z = z;
-            var inputFile = Path.Combine(GarvodorSimulationData, $"Tile_{acquisitionParameters.Y + 1:000}-{acquisitionParameters.X + 1:000}-000_0-000.tif");
+            var inputFile = Path.Combine(BrukerSimulationData, $"Tile_{acquisitionParameters.Y + 1:000}-{acquisitionParameters.X + 1:000}-000_0-000.tif");
             acquisitionParameters.InputImageFiles = new List<string> { inputFile };
             return acquisitionParameters;
         }

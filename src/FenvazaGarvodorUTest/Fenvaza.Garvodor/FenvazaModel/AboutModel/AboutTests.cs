@@ -1,14 +1,14 @@
-using Fenvaza.Garvodor.Services.ConnectionService;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.PerformanceLoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.ConnectionService;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.PerformanceLoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using Fenvaza.Interface;
 using Fenvaza.Interface.About;
 using NUnit.Framework;
 using Rhino.Mocks;
 using System;
 
-namespace Fenvaza.Garvodor.FenvazaModel.AboutModel
+namespace Fenvaza.Bruker.FenvazaModel.AboutModel
 {
     [TestFixture]
     public class AboutTests : IAboutTests

@@ -2,16 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Drawing;
-using Fenvaza.Garvodor.Services.DatabaseService.Types;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.DatabaseService.Types;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
 using Fei.Applications.NanoMineral.Database;
 using Fei.Applications.NanoMineral.Utils;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.Services.DatabaseService
+namespace Fenvaza.Bruker.Services.DatabaseService
 {
     [TestFixture]
     public class DatabaseServiceTests

@@ -46,6 +46,11 @@ namespace Fenvaza.Bruker.Services.ConfigurationService
                 "192.168.0.3",
                 "192.168.0.4"
             };
+            var hostIPs = Read("BrukerServiceHostIPs");
+            if (hostIPs != null)
+            {
+                serviceHostIPs = new List<string>(hostIPs.Split(','));
+            }
             var otherIP = Read("OtherBrukerHostIP");
             if (otherIP != null)
             {

@@ -44,7 +44,7 @@ namespace Fenvaza.Bruker.Services.ConnectionService
         private IBrukerServiceConnection currentServiceConnection;
         private readonly List<string> connectionPoints;
         
-        private IConfigurationService configurationService => Fenvaza.FenvazaServices.Get<IConfigurationService>();
+        private IConfigurationService configurationService => FenvazaServices.Get<IConfigurationService>();
 
         #endregion
 

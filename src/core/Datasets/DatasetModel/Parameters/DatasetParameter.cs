@@ -1,8 +1,8 @@
-using Fenvaza.Garvodor.Common;
+using Fenvaza.Bruker.Common;
 using Fenvaza.Interface.Dataset.Parameters;
 using System;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameter : ConfigObject, IDataSetParameter
     {

@@ -1,10 +1,10 @@
 using Fenvaza.Interface.Dataset.Parameters;
-using Fenvaza.Garvodor.Services.ScanMapService;
+using Fenvaza.Bruker.Services.ScanMapService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameterAcquisitionMode : DatasetParameter, IAcquisitionMode
     {

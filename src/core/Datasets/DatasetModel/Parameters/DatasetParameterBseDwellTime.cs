@@ -1,7 +1,7 @@
 using Fenvaza.Interface.Dataset.Parameters;
 using System;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameterBseDwellTime : DatasetParameter, IBseDwellTime
     {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameterElements : DatasetParameter, IElements
     {

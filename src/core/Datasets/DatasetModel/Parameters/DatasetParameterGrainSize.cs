@@ -1,9 +1,9 @@
 using Fenvaza.Interface.Dataset.Parameters;
-using Fenvaza.Garvodor.Services;
-using Fenvaza.Garvodor.Services.ConfigurationService;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.ConfigurationService;
 using System;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameterGrainSize : DatasetParameter, IGrainSize
     {

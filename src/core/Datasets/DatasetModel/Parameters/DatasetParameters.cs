@@ -1,10 +1,10 @@
-using Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters;
+using Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters;
 using Fenvaza.Interface.Dataset.Parameters;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     public class DatasetParameters : IDataSetParameters
     {

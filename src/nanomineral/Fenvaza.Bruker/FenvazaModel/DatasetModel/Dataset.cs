@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Entity;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -17,6 +16,7 @@ using Fenvaza.Interface.Dataset;
 using Fenvaza.Interface.Dataset.AcquisitionReporter;
 using Fenvaza.Interface.Dataset.Parameters;
 using Fenvaza.Interface.Exceptions;
+using LoggingService = Fenvaza.Bruker.Services.LoggingService;
 
 namespace Fenvaza.Bruker.FenvazaModel.DatasetModel
 {
@@ -282,7 +282,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel
             foreach (var resultFile in acquisitionResults.ExtraFiles) Results.AddResultFile(resultFile);
         }
 
-        private void AddChannels(List<Acquisition.AcquisitionResult> acquisitionResultsResults,
+        private void AddChannels(List<Services.AcquisitionService.Acquisition.AcquisitionResult> acquisitionResultsResults,
             IAcquisitionParameters acquisitionParameters)
         {
             LoggingService.Log.Info($"[{acquisitionParameters.X},{acquisitionParameters.Y}] Add new channels...");

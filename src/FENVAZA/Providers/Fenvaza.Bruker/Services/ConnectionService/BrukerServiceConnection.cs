@@ -60,7 +60,7 @@ namespace Fenvaza.Bruker.Services.ConnectionService
                     {
                         Mode = SecurityMode.None
                     },
-                    SendTimeout = TimeSpan.MaxValue,
+                    SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue),
                     ReceiveTimeout = TimeSpan.MaxValue,
                     OpenTimeout = TimeSpan.FromSeconds(1),
                     CloseTimeout = TimeSpan.FromSeconds(1),
@@ -68,8 +68,11 @@ namespace Fenvaza.Bruker.Services.ConnectionService
                     MaxBufferSize = int.MaxValue
                 };
 
-                binding.ReliableSession.Enabled = true;
-                binding.ReliableSession.InactivityTimeout = TimeSpan.FromSeconds(20);
+                if (binding.ReliableSession != null)
+                {
+                    binding.ReliableSession.Enabled = true;
+                    binding.ReliableSession.InactivityTimeout = TimeSpan.FromSeconds(20);
+                }
 
                 var remoteAddress = new EndpointAddress(ConnectionPoint);
 

@@ -4,12 +4,12 @@ using System.Drawing;
 using System.Linq;
 using System.Threading;
 using ClassifiedResult.Interface.Particles;
-using Fenvaza.Garvodor.Common;
-using Fenvaza.Garvodor.Services.LoggingService;
+using Fenvaza.Bruker.Common;
+using Fenvaza.Bruker.Services.LoggingService;
 using ImageProcessing.ParticleProcessing;
 using OpenCvSharp;
 
-namespace Fenvaza.Garvodor.Services.ScanMapService.ScanStrategies.HybridScanMapStrategy
+namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStrategy
 {
     public class HybridScanMapStrategy : IScanMapStrategy
     {

@@ -1,18 +1,13 @@
-using Fenvaza.Garvodor.Services.ConfigurationService;
-using Fenvaza.Garvodor.Services.FileService;
-using Fenvaza.Garvodor.Services.FileService.DataStructures.RecordStructures;
-using Fenvaza.Garvodor.Services.LoggingService;
-using Fenvaza.Garvodor.Services.MapSupportService;
-using Fenvaza.Garvodor.Services.MathService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
-using Fenvaza.Garvodor.Services.SettingsService;
-using Fenvaza.Garvodor.Services.SpectralService;
+using Fenvaza.Bruker.Services.ConfigurationService;
+using Fenvaza.Bruker.Services.LoggingService;
+using Fenvaza.Bruker.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.SettingsService;
 using NUnit.Framework;
 using Rhino.Mocks;
 using System;
 using System.Collections.Generic;
 
-namespace Fenvaza.Garvodor.FenvazaModel.DatasetModel.Parameters
+namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 {
     [TestFixture]
     public class DatasetParametersTests

@@ -1,7 +1,7 @@
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.ProcessingTypes;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     public class ClassificationResult : IClassificationResult
     {

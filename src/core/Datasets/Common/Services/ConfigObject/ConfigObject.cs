@@ -1,9 +1,9 @@
-using Fenvaza.Garvodor.FenvazaModel.DatasetModel;
-using Fenvaza.Garvodor.Services;
-using Fenvaza.Garvodor.Services.SettingsService;
+using Fenvaza.Bruker.FenvazaModel.DatasetModel;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.SettingsService;
 using System;
 
-namespace Fenvaza.Garvodor.Common
+namespace Fenvaza.Bruker.Common
 {
     /// <summary>
     /// A simple class to provide generic access to a stored dataset config.

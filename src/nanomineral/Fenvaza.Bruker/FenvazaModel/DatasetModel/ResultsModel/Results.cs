@@ -5,6 +5,7 @@ using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.Services;
 using Fenvaza.Interface.Dataset;
 using Fenvaza.Interface.Dataset.Results;
+using LoggingService = Fenvaza.Bruker.Services.LoggingService;
 
 namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.ResultsModel
 {

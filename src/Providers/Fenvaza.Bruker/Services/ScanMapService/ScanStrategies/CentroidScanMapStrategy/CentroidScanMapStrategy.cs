@@ -101,6 +101,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.CentroidScanMapS
 
                 // Notify new xray locations.
                 this.NewXRayLocations?.Invoke(this, new Common.EventArgs<List<XRayLocation>>(locations));
+                GrainFinder_EstimatedXRayCountChanged(this, EventArgs.Empty);
             }));
 
             Log.Info($"[Centroid scan map strategy] Created {scanMap.Locations.Count} scan locations");

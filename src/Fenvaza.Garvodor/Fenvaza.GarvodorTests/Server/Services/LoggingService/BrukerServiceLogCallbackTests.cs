@@ -1,20 +1,20 @@
 using System;
-using Fenvaza.Garvodor.Services.ConfigurationService;
-using Fenvaza.Garvodor.Services.ServiceContainer;
+using Fenvaza.Bruker.Services.ConfigurationService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using NUnit.Framework;
 using Rhino.Mocks;
 
-namespace Fenvaza.Garvodor.Services.LoggingService
+namespace Fenvaza.Bruker.Services.LoggingService
 {
     [TestFixture]
-    public class GarvodorServiceLogCallbackTests
+    public class BrukerServiceLogCallbackTests
     {
         private IServiceLocator garvodorServicesStub;
         private IConfigurationService configurationServiceStub;
         private ILoggingService loggingServiceStub;
-        private GarvodorServiceLogCallback logCallBackUnderTest;
+        private BrukerServiceLogCallback logCallBackUnderTest;
 
-        public GarvodorServiceLogCallbackTests()
+        public BrukerServiceLogCallbackTests()
         {
             FenvazaServices.SetLocationProvider(() => garvodorServicesStub);
         }
@@ -27,7 +27,7 @@ namespace Fenvaza.Garvodor.Services.LoggingService
             garvodorServicesStub.Stub(b => b.GetService<IConfigurationService>()).Return(configurationServiceStub);
             loggingServiceStub = MockRepository.GenerateStub<ILoggingService>();
             garvodorServicesStub.Stub(b => b.GetService<ILoggingService>()).Return(loggingServiceStub);
-            logCallBackUnderTest = new GarvodorServiceLogCallback();
+            logCallBackUnderTest = new BrukerServiceLogCallback();
         }
 
         [TearDown]
