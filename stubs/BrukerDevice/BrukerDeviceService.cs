@@ -191,6 +191,7 @@ namespace BrukerDevice
             foreach (var c in xrayCoordinates)
                 RequirePoint(c.X, c.Y);
             pointList = xrayCoordinates.Select(c => detector.Spectrometer.Measure(collectionTimeMilliseconds, random)).ToList();
+            System.Threading.Thread.Sleep(pointList.Sum(s => s.RealTime));   // the beam dwells at each point in turn
             Info($"Point list of {segmentCount} points measured, {collectionTimeMilliseconds} ms each");
             return pointList;
         }

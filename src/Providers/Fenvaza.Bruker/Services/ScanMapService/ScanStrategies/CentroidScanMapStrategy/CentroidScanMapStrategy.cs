@@ -1,6 +1,4 @@
 using ClassifiedResult.Interface.Particles;
-using Fei.Applications.NanoMineral.Database.ParticleReading;
-using Fei.Applications.NanoMineral.Report.Types;
 using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.Services.ConfigurationService;
 using Fenvaza.Bruker.Services.LoggingService;

@@ -1,0 +1,100 @@
+using System;
+using Fenvaza.Bruker.Services;
+using Fenvaza.Bruker.Services.ConnectionService;
+using Fenvaza.Bruker.Services.TokenAuthorizationService;
+using Fei.Applications.NanoMineral.Database;
+using Fenvaza.Interface.HealthCheck;
+using NUnit.Framework;
+
+namespace Fenvaza.Bruker.Tests
+{
+    [TestFixture]
+    public class PluginTests : PluginTestBase
+    {
+        [Test]
+        public void Load_RegistersAndInitialisesServices_AndDisposeDisconnects()
+        {
+            LoadPlugin();
+
+            Assert.IsTrue(FenvazaServices.Current.IsServicesInitialized);
+            using (var mre = FenvazaServices.Get<IMineralReferenceDbContextFactory>().Connect())
+            {
+                CollectionAssert.IsNotEmpty(mre.RecipesList, "the MRE database is migrated and readable");
+            }
+
+            var connection = FenvazaServices.Get<IConnectionService>();
+            Plugin.CreateDataset(Workspace).StartBatchAcquisition();
+            Assert.IsTrue(connection.IsConnected);
+            Plugin.Dispose();
+            Plugin = null;
+            Assert.IsNull(connection.GetBrukerService(), "disposing the plug-in ends the Bruker connection");
+        }
+
+        [Test]
+        public void About_NamesThePlugin()
+        {
+            LoadPlugin(null);
+
+            Assert.AreEqual(new Guid("f2581e08-8cc5-46a5-9104-ce47593f49b8"), Plugin.About.Id);
+            Assert.AreEqual("BrukerFenvaza", Plugin.About.FenvazaName);
+            Assert.AreEqual("Bruker", Plugin.About.ApplicationName);
+            Assert.AreEqual(new Version(1, 0), Plugin.About.FenvazaVersion);
+            CollectionAssert.IsNotEmpty(Plugin.About.DetectorModels);
+        }
+
+        [Test]
+        public void HealthCheck_HealthyOnceTheBrukerServiceAnswers()
+        {
+            LoadPlugin();
+
+            Assert.AreEqual(HealthStatus.Healthy, Plugin.HealthCheck.Status);
+            StringAssert.StartsWith("Connected to Bruker at net.tcp://", Plugin.HealthCheck.Hint);
+        }
+
+        [Test]
+        public void HealthCheck_UnhealthyWithHintWhenNothingAnswers()
+        {
+            LoadPlugin(null);
+            var dataset = Plugin.CreateDataset(Workspace);
+            dataset.StartBatchAcquisition();
+
+            Assert.AreEqual(HealthStatus.Unhealthy, Plugin.HealthCheck.Status);
+            StringAssert.StartsWith("Cannot connect to Bruker", Plugin.HealthCheck.Hint);
+            Assert.IsFalse(dataset.CanAcquire);
+        }
+
+        [Test]
+        public void BatchAcquisition_ConnectsAndDisconnects()
+        {
+            LoadPlugin();
+            var connection = FenvazaServices.Get<IConnectionService>();
+            var dataset = Plugin.CreateDataset(Workspace);
+
+            dataset.StartBatchAcquisition();
+            Assert.IsTrue(connection.IsConnected);
+            Assert.IsNotNull(connection.GetBrukerService());
+            Assert.IsTrue(dataset.CanAcquire);
+
+            dataset.StopBatchAcquisition();
+            Assert.IsNull(connection.GetBrukerService());
+        }
+
+        [TestCase("")]
+        [TestCase("c29tZSB0b2tlbg==")]
+        public void TokenAuthorization_RefusesEveryToken(string token)
+        {
+            LoadPlugin(null);
+            var service = new TokenAuthorizationService();
+
+            try
+            {
+                Assert.IsFalse(service.VerifyApplicationAccessToken(token));
+            }
+            catch (FormatException)
+            {
+                // the placeholder identity token is no Base64 text: no token gets through
+            }
+            Assert.IsFalse(service.IsAuthorized);
+        }
+    }
+}
