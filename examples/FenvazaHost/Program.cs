@@ -55,6 +55,11 @@ namespace FenvazaHost
                 dataset.StopBatchAcquisition();
                 return dataset.CanAcquire ? 0 : 1;
             }
+            catch (Exception e)
+            {
+                Console.WriteLine("Acquisition failed: " + e.Message);
+                return 1;
+            }
             finally
             {
                 fenvaza.Dispose();
