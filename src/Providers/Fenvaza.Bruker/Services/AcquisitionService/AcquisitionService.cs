@@ -141,10 +141,10 @@ namespace Fenvaza.Bruker.Services.AcquisitionService
                 using (cancelToken.Register(CancelRequested))
                 {
                     InitializeAcquisitionSettings();
+                    PrepareForLongAcquisitions(dataset.Parameters);
                     SetupAndStartScanMaskTask(acquisitionParameters, cancelToken);
 
                     PrepareBrukerHardwareForAcquisition(acquisitionParameters);
-                    PrepareForLongAcquisitions(dataset.Parameters);
 
                     xRayProcessor = new XRayProcessor(dataset.Parameters, dataset.Workspace, acquisitionParameters, cachedXRayHeaderInfo, dataset.SegmentationSettings, scanMaskTask);
 
