@@ -48,7 +48,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
 
         private void ValidateAcquisitionMode()
         {
-            var isValidAcquisitionMode = acquistionModes.Contains(Value, StringComparer.CurrentCultureIgnoreCase);
+            var isValidAcquisitionMode = acquistionModes.Contains(Value, StringComparer.Ordinal);
             if (!isValidAcquisitionMode)
             {
                 IsValidHint = "Invalid acquisition mode. Available modes:\n";
