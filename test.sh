@@ -7,4 +7,4 @@ dotnet build Fenvaza.Bruker.slnx -nologo -v q -clp:ErrorsOnly
 # must come first, or its TIFF encoder calls into the other one.
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 LD_PRELOAD="$PWD/tests/bin/Debug/net48/libOpenCvSharpExtern.so" mono "$packages/nunit.consolerunner/3.16.3/tools/nunit3-console.exe" tests/bin/Debug/net48/Fenvaza.Bruker.Tests.dll \
-    --noresult --inprocess "$@"
+    --noresult --inprocess --labels=Before --timeout=300000 "$@"

@@ -96,7 +96,7 @@ namespace Fenvaza.Bruker.Tests
             Assert.IsTrue(Log.Any(l => l.Contains("Acquisition canceled.")));
         }
 
-        [Test]
+        [Test, RequiresThread]   // as on the plug-in's X-ray processing thread, with no ambient transaction of earlier tests
         public void MeasurementDatabase_RollbackUndoesTheTilesPointsAndCloseKeepsThem()
         {
             LoadPlugin(null);

@@ -54,7 +54,8 @@ namespace Fenvaza.Bruker.Tests
             FenvazaServices.SetLocationProvider(() => (IServiceLocator)container.GetValue(null));
             device = sample == null ? null : BrukerDeviceHost.Start(sample);
             Plugin = new FenvazaModel.Fenvaza(new TestLogger(Log));
-            if (sample != null) WaitFor(() => Plugin.HealthCheck.Status == HealthStatus.Healthy);
+            // The load's connection test runs in the background: let it end, as it restarts the reconnection timer.
+            WaitFor(() => sample == null ? Plugin.HealthCheck.Hint == "Cannot connect to Bruker hardware" : Plugin.HealthCheck.Status == HealthStatus.Healthy);
         }
 
         protected static void WaitFor(Func<bool> condition, int seconds = 20)

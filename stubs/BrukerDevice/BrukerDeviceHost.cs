@@ -29,6 +29,7 @@ namespace BrukerDevice
             var binding = new NetTcpBinding(SecurityMode.None)
             {
                 MaxReceivedMessageSize = int.MaxValue,
+                MaxConnections = 10000,
                 ReaderQuotas = XmlDictionaryReaderQuotas.Max,
                 SendTimeout = TimeSpan.FromMinutes(10),
                 ReceiveTimeout = TimeSpan.FromMilliseconds(int.MaxValue)   // sessions may idle between tiles
@@ -36,6 +37,8 @@ namespace BrukerDevice
             host = new ServiceHost(typeof(BrukerDeviceService), new Uri(url));
             host.AddServiceEndpoint(typeof(IBrukerService), binding, "");
             host.Description.Behaviors.Add(new SessionProvider(new BrukerDetector(Sample)));
+            // Clients end their sessions with the one-way Dispose, which leaves the channel to them: allow many.
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 10000, MaxConcurrentInstances = 10000 });
             host.Open();
         }
 
