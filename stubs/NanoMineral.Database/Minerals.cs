@@ -243,19 +243,18 @@ namespace Fei.Applications.NanoMineral.Database.MineralReferenceData
 
     public interface IMineralCalculationService
     {
-        MineralDatabaseVariation ComputeVariation(Mineral mineral, IEnumerable<int> measurableElements);
+        MineralDatabaseVariation ComputeVariation(MineralDatabaseEntry mineral, IEnumerable<int> measurableElements);
     }
 
     public class MineralCalculationService : IMineralCalculationService
     {
         /// <summary>The mineral's weight fractions over the measurable elements, renormalised to 1.</summary>
-        public MineralDatabaseVariation ComputeVariation(Mineral mineral, IEnumerable<int> measurableElements)
+        public MineralDatabaseVariation ComputeVariation(MineralDatabaseEntry mineral, IEnumerable<int> measurableElements)
         {
             var measurable = new HashSet<int>(measurableElements);
             var fractions = mineral.ElementWeightFractions.Where(e => measurable.Contains(e.Key) && e.Value > 0).ToList();
             var total = fractions.Sum(e => e.Value);
-            var entry = new MineralDatabaseEntry(mineral.Id, mineral.Name, mineral.ElementWeightFractions, mineral.LongAcquisition);
-            return new MineralDatabaseVariation(entry, fractions.ToDictionary(e => e.Key, e => total > 0 ? e.Value / total : 0));
+            return new MineralDatabaseVariation(mineral, fractions.ToDictionary(e => e.Key, e => total > 0 ? e.Value / total : 0));
         }
     }
 

@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Fei.Applications.NanoMineral.BasicTypes;
 using Fei.Applications.NanoMineral.BasicTypes.Models;
+using Fei.Applications.NanoMineral.BasicTypes.MineralDatabase;
 using Fei.Applications.NanoMineral.BasicTypes.Models.Colour;
 using Fei.Applications.NanoMineral.Database.MigratorService.Interfaces;
 using Nano.Utils.Common.QSUtils;
@@ -18,33 +19,16 @@ using Newtonsoft.Json;
 
 namespace Fei.Applications.NanoMineral.BasicTypes.Models
 {
-    /// <summary>A reference mineral: element weight fractions (atomic number to fraction) and whether it is long-acquired.</summary>
-    public class Mineral
-    {
-        public Mineral(MineralId id, string name, IReadOnlyDictionary<int, double> elementWeightFractions, bool longAcquisition)
-        {
-            Id = id;
-            Name = name;
-            ElementWeightFractions = elementWeightFractions;
-            LongAcquisition = longAcquisition;
-        }
-
-        public MineralId Id { get; }
-        public string Name { get; }
-        public IReadOnlyDictionary<int, double> ElementWeightFractions { get; }
-        public bool LongAcquisition { get; }
-    }
-
     /// <summary>A recipe's rule for one mineral; the photon target overrides the recipe's when set.</summary>
     public class RuleSet
     {
-        public RuleSet(Mineral mineral, int? longAcquisitionMinimumPhotons)
+        public RuleSet(MineralDatabaseEntry mineral, int? longAcquisitionMinimumPhotons)
         {
             Mineral = mineral;
             LongAcquisitionMinimumPhotons = longAcquisitionMinimumPhotons;
         }
 
-        public Mineral Mineral { get; }
+        public MineralDatabaseEntry Mineral { get; }
         public int? LongAcquisitionMinimumPhotons { get; }
     }
 
@@ -109,8 +93,6 @@ namespace Fei.Applications.NanoMineral.Database
     {
         DbConnectMode Mode { get; }
         IReadOnlyList<Recipe> RecipesList { get; }
-        IReadOnlyList<Mineral> Minerals { get; }
-        IReadOnlyList<SystemConfiguration> SystemConfigurations { get; }
         IEnumerable<ElementReferenceSpectrum> ElementReferenceSpectra { get; }
     }
 
@@ -174,8 +156,6 @@ namespace Fei.Applications.NanoMineral.Database
 
             public DbConnectMode Mode { get; }
             public IReadOnlyList<Recipe> RecipesList => Open().Recipes;
-            public IReadOnlyList<Mineral> Minerals => Open().Minerals;
-            public IReadOnlyList<SystemConfiguration> SystemConfigurations => Open().Configurations;
             public IEnumerable<ElementReferenceSpectrum> ElementReferenceSpectra => Open().ElementReferences;
 
             public void Dispose()
@@ -199,8 +179,6 @@ namespace Fei.Applications.NanoMineral.Database
     internal sealed class MreData
     {
         public IReadOnlyList<Recipe> Recipes { get; private set; }
-        public IReadOnlyList<Mineral> Minerals { get; private set; }
-        public IReadOnlyList<SystemConfiguration> Configurations { get; private set; }
         public IReadOnlyList<ElementReferenceSpectrum> ElementReferences { get; private set; }
 
         public static MreData Load(string path)
@@ -211,7 +189,7 @@ namespace Fei.Applications.NanoMineral.Database
             }
 
             var file = JsonConvert.DeserializeObject<FileContent>(File.ReadAllText(path));
-            var minerals = file.Minerals.Select(m => new Mineral(new MineralId(NameGuid("mineral", m.Name)), m.Name,
+            var minerals = file.Minerals.Select(m => new MineralDatabaseEntry(new MineralId(NameGuid("mineral", m.Name)), m.Name,
                 m.ElementWeightFractions.ToDictionary(e => Element(e.Key).AtomicNumber, e => e.Value), m.LongAcquisition)).ToList();
             var recipes = file.Recipes.Select(r => new Recipe(NameGuid("recipe", r.Name), r.Name,
                 new ElementPalette(r.ElementColours.Select(c => new ElementColour(Element(c.Key).AtomicNumber, Colour(c.Value))).ToList()),
@@ -226,7 +204,7 @@ namespace Fei.Applications.NanoMineral.Database
                         && spec.ZeroPeakChannel + e.MainLineEnergyKeV / spec.ChannelEnergyKeV < spec.Channels)
                     .Select(e => new ElementReferenceSpectrum(c, (uint)e.AtomicNumber, () => spec.Synthesise(c, e.MainLineEnergyKeV))))
                 .ToList();
-            return new MreData { Recipes = recipes, Minerals = minerals, Configurations = configurations, ElementReferences = references };
+            return new MreData { Recipes = recipes, ElementReferences = references };
         }
 
         /// <summary>A stable id from a kind and a name (the first 16 bytes of their MD5).</summary>
