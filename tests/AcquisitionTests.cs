@@ -27,6 +27,7 @@ namespace Fenvaza.Bruker.Tests
         {
             LoadPlugin("Si=0.47,O=0.53");
             var dataset = CreateDataset();
+            dataset.Parameters.DwellTime.Value = 0.02;
             var tile = WriteTile(Grains);
 
             dataset.Acquire(Tile(tile));
@@ -43,10 +44,12 @@ namespace Fenvaza.Bruker.Tests
             Assert.AreEqual(61 * 64, silicon.CountNonZero(), "every X-ray lights its 8 x 8 region");
 
             Assert.AreEqual(61L, Query("select count(*) from MeasuredPoints")[0][0]);
-            var quantifications = Query("select Element, avg(Concentration), count(*) from QuantifiedElements group by Element order by Element");
-            Assert.AreEqual(new object[] { "O", "Si" }, quantifications.Select(q => q[0]).ToArray());
-            Assert.AreEqual(0.53, (double)quantifications[0][1], 0.03);
-            Assert.AreEqual(61L, quantifications[1][2]);
+            var quantifications = Query("select Element, avg(Concentration), count(*) from QuantifiedElements group by Element")
+                .ToDictionary(q => (string)q[0]);
+            Assert.AreEqual(0.53, (double)quantifications["O"][1], 0.03);
+            Assert.AreEqual(0.47, (double)quantifications["Si"][1], 0.03);
+            Assert.AreEqual(61L, quantifications["Si"][2]);
+            Assert.IsFalse(quantifications.ContainsKey("Ca"));
             using (var xrays = new QemScan.SampleMeasurement.XrayIO())
             {
                 Assert.IsTrue(xrays.OpenAndAppendExistingFile(Path.Combine(Workspace, "XRayData.isdx"), false));
