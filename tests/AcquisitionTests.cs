@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using BrukerService.Interface.Types;
+using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.FenvazaModel.DatasetModel;
 using Fenvaza.Bruker.Services;
 using Fenvaza.Bruker.Services.ConfigurationService;
@@ -59,6 +62,44 @@ namespace Fenvaza.Bruker.Tests
             dataset.Acquire(Tile(tile, 1));
             Assert.AreEqual(1L, Query("select count(*) from TileSets")[0][0], "a second tile adds to the same tile set");
             Assert.AreEqual(122L, Query("select PixelsXrayed from TileSets")[0][0]);
+        }
+
+        [Test]
+        public void Acquire_AfterATileThatCouldNotBeLoaded_MeasuresEachXRayOnce()
+        {
+            LoadPlugin();
+            var dataset = CreateDataset();
+            Assert.Throws<Exception>(() => dataset.Acquire(Tile(Path.Combine(Workspace, "missing.tif"))));
+
+            dataset.Acquire(Tile(WriteTile(Grains)));
+
+            Assert.AreEqual(61L, Query("select count(*) from MeasuredPoints")[0][0]);
+        }
+
+        [Test]
+        public void XRayProcessor_FailingToStart_ReportsTheCauseAndReleasesTheXRayFile()
+        {
+            LoadPlugin(null);
+            var dataset = CreateDataset();
+            var header = new XRaySpectrum { ChannelEnergyKeV = 0.01, MnFWHMKeV = 0.13 };
+            var scanMap = Task.FromResult(new ScanMap());
+
+            var notAFolder = WriteTile();
+            using (var processor = new XRayProcessor(dataset.Parameters, notAFolder, Tile(notAFolder), header, null, scanMap) { DisposeTimeOutThreshold = TimeSpan.FromSeconds(5) })
+            {
+                processor.StartProcessing();
+                StringAssert.Contains("Unable to initialize database", processor.WaitForProcessingEnd().Message);
+            }
+
+            using (var processor = new XRayProcessor(dataset.Parameters, Workspace, Tile(Path.Combine(Workspace, "missing.tif")), header, null, scanMap))
+            {
+                processor.StartProcessing();
+                StringAssert.Contains("Unknown error during processing", processor.WaitForProcessingEnd().Message);
+            }
+            using (var xrays = new QemScan.SampleMeasurement.XrayIO())
+            {
+                Assert.IsTrue(xrays.OpenAndAppendExistingFile(Path.Combine(Workspace, "XRayData.isdx"), false), "the X-ray file is closed");
+            }
         }
 
         [Test]
@@ -163,7 +204,9 @@ namespace Fenvaza.Bruker.Tests
                     ScanMode = ScanMode.Centroid, BackgroundBse = 0.5, PixelsPerMicron = 1, GrainSizeInMicrons = 3,
                     XRaySpacingInMicrometers = 8, Resolution = bitmap.Size
                 };
+                var tempImages = Directory.GetFiles(Path.GetTempPath(), "*.tif");
                 var scanMap = new ScanMapService(FenvazaServices.Get<IConfigurationService>()).GetScanMap(bitmap, settings, default(System.Threading.CancellationToken));
+                Assert.AreEqual(tempImages.Length, Directory.GetFiles(Path.GetTempPath(), "*.tif").Length, "the segmentation's copy of the tile is deleted");
 
                 Assert.AreEqual(2, scanMap.Locations.Count);
                 foreach (var location in scanMap.Locations)

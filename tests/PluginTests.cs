@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Fenvaza.Bruker.Services;
 using Fenvaza.Bruker.Services.ConnectionService;
+using Fenvaza.Bruker.Services.ServiceContainer;
 using Fenvaza.Bruker.Services.TokenAuthorizationService;
 using Fei.Applications.NanoMineral.Database;
 using Fenvaza.Interface.HealthCheck;
@@ -28,6 +32,27 @@ namespace Fenvaza.Bruker.Tests
             Plugin.Dispose();
             Plugin = null;
             Assert.IsNull(connection.GetBrukerService(), "disposing the plug-in ends the Bruker connection");
+        }
+
+        [Test]
+        public void ServiceLocator_ConcurrentFirstRequests_CreateTheServiceOnce()
+        {
+            var locator = new ServiceLocator();
+            int created = 0;
+            locator.RegisterService<List<int>>(() =>
+            {
+                Interlocked.Increment(ref created);
+                Thread.Sleep(300);
+                return new List<int>();
+            });
+            var services = new List<int>[2];
+            var threads = Enumerable.Range(0, 2).Select(i => new Thread(() => services[i] = locator.GetService<List<int>>())).ToList();
+
+            threads.ForEach(t => t.Start());
+            threads.ForEach(t => t.Join());
+
+            Assert.AreEqual(1, created);
+            Assert.AreSame(services[0], services[1]);
         }
 
         [Test]

@@ -184,6 +184,8 @@ namespace Fenvaza.Bruker.Common
                 catch (Exception ex)
                 {
                     Log.Error(this.logName + " Unhandled exception caught processing xrays. Processing thread has died: " + ex.Message + "\r\n" + ex.StackTrace);
+                    innerProcessException = ex;
+                    IsStillProcessing = false;
                 }
             });
 
@@ -475,7 +477,7 @@ namespace Fenvaza.Bruker.Common
 
                 try
                 {
-                    this.elementClassifierCreationTask.Wait();
+                    this.elementClassifierCreationTask?.Wait();
                     this.EdsLongCountManager?.Dispose();
                     xRayIO?.Dispose();
                     mreDbContext?.Dispose();
@@ -594,6 +596,7 @@ namespace Fenvaza.Bruker.Common
                 Log.Error(
                     string.Format("{0} Error processing long count batch of({1} xrays).",
                         this.logName, processingBatch.Count), e);
+                throw;
             }
         }
 
@@ -669,7 +672,7 @@ namespace Fenvaza.Bruker.Common
             var quantifications = new ConcurrentBag<QuantifiedElement>();
 
             // wait for the element classifier to finish being created before continuing..
-            this.elementClassifierCreationTask.Wait();
+            this.elementClassifierCreationTask?.Wait();
             var maxDegreeOfParallelism = Environment.ProcessorCount;
             Parallel.ForEach(
                 measuredPointsToSave,

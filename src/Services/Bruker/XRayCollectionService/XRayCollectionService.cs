@@ -144,7 +144,7 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             // For some reason, the magiscan only allows you to set the spectrum header once, and to update it then you have to close the spectral window and reopen it.
             if (cachedXRayHeaderInfo == null)
             {
-                cachedXRayHeaderInfo = CollectSingleXRaySpectrum(new XRayCoordinate { X = 0, Y = 0 }, XRayAcquisitionTimeLimits.Item1);
+                cachedXRayHeaderInfo = CollectSingleXRaySpectrum(new XRayCoordinate { X = 0, Y = 0 }, XRayAcquisitionTimeLimits.Item1 / 1000);
             }
         }
         

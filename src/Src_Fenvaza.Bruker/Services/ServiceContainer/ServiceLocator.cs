@@ -56,14 +56,28 @@ namespace Fenvaza.Bruker.Services.ServiceContainer
             if (!hasCreatedService)
             {
                 object service;
-                lock (registeredServices[serviceType])
+                Func<object> serviceCreator;
+                lock (registeredServices)
                 {
-                    service = registeredServices[serviceType]();
+                    serviceCreator = registeredServices[serviceType];
                 }
 
-                lock (services)
+                lock (serviceCreator)
                 {
-                    services[serviceType] = service;
+                    lock (services)
+                    {
+                        hasCreatedService = services.ContainsKey(serviceType);
+                    }
+
+                    if (!hasCreatedService)
+                    {
+                        service = serviceCreator();
+
+                        lock (services)
+                        {
+                            services[serviceType] = service;
+                        }
+                    }
                 }
             }
 
@@ -80,17 +94,22 @@ namespace Fenvaza.Bruker.Services.ServiceContainer
             {
                 foreach (var registeredService in registeredServices)
                 {
-                    if (!services.ContainsKey(registeredService.Key))
+                    lock (registeredService.Value)
                     {
-                        object service;
-                        lock (registeredService.Value)
-                        {
-                            service = registeredService.Value();
-                        }
-
+                        bool hasCreatedService;
                         lock (services)
                         {
-                            services[registeredService.Key] = service;
+                            hasCreatedService = services.ContainsKey(registeredService.Key);
+                        }
+
+                        if (!hasCreatedService)
+                        {
+                            object service = registeredService.Value();
+
+                            lock (services)
+                            {
+                                services[registeredService.Key] = service;
+                            }
                         }
                     }
                 }

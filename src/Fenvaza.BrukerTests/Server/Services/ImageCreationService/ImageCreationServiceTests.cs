@@ -132,6 +132,28 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
             }
         }
 
+        [Test]
+        public void CreateImages_BackgroundInitializationFailed_ThrowsInsteadOfWaiting()
+        {
+            var datasetParameters = MockRepository.GenerateStub<IDataSetParameters>();
+            datasetParameters.Stub(ds => ds.Elements).Return(CreateElementsStubs(new List<string> { "Ca" }));
+            mineralReferenceDbContextFactoryStub.Stub(mre => mre.MigrateToLatest()).WhenCalled(i => throw new IOException("MRE database is read-only"));
+            var locator = serviceLocatorStub;
+            FenvazaServices.SetLocationProvider(() => locator);
+            try
+            {
+                imageCreationService = new ImageCreationService(initializeSynchornously: false);
+                var creation = System.Threading.Tasks.Task.Run(() => imageCreationService.CreateImages(CreateAcquisitionParametersStub(0, 0, 0), new List<QuantifiedElement>(), datasetParameters));
+
+                Assert.IsTrue(((IAsyncResult)creation).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)), "CreateImages waits for ever");
+                Assert.IsInstanceOf<IOException>(creation.Exception.InnerException.InnerException);
+            }
+            finally
+            {
+                FenvazaServices.SetLocationProvider(() => serviceLocatorStub);
+            }
+        }
+
         private bool IsBlankImage(Bitmap elementImage)
         {
             for (int x = 0; x < elementImage.Width; x++)

@@ -92,6 +92,8 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             var locations = new List<XRayLocation>{xrayLocation};
             var spectrumResult = new XRaySpectrum();
             brukerServiceStub.Stub(bs => bs.StartPointListMeasurementEx(Arg<int>.Is.Anything, Arg<int>.Is.Anything, Arg<XRayCoordinate[]>.Is.Anything, Arg<int>.Is.Anything)).Return(new List<XRaySpectrum>{spectrumResult});
+            int headerLiveTime = 0;
+            brukerServiceStub.Stub(bs => bs.StartSpectrumLifeTimeMeasurement(1, 0)).IgnoreArguments().WhenCalled(p => headerLiveTime = (int)p.Arguments[1]);
             XRayCollectionParameters collectionParams = new XRayCollectionParameters(locations, xRayBatchSize, xRayDwellTime);
             
             //the data from a collected xray that was collected from event notification data
@@ -110,6 +112,7 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             Assert.AreEqual(1, numberOfXraysCollected, $"Expected to collect a single x-ray, but collected {numberOfXraysCollected} x-rays");
             Assert.AreEqual(xrayLocation,collectedXray.XRayLocation, "x-ray collected was not collected at expected location");
             Assert.AreEqual(spectrumResult,collectedXray.Spectrum, "x-ray spectrum collected was not the expected spectrum");
+            Assert.AreEqual(1000, headerLiveTime, "the header spectrum is measured for the lower acquisition time limit, 1000 ms");
         }
 
         [Test]

@@ -144,9 +144,18 @@ namespace Fenvaza.Bruker.Services.AcquisitionService
                     PrepareForLongAcquisitions(dataset.Parameters);
                     SetupAndStartScanMaskTask(acquisitionParameters, cancelToken);
 
-                    PrepareBrukerHardwareForAcquisition(acquisitionParameters);
+                    try
+                    {
+                        PrepareBrukerHardwareForAcquisition(acquisitionParameters);
 
-                    xRayProcessor = new XRayProcessor(dataset.Parameters, dataset.Workspace, acquisitionParameters, cachedXRayHeaderInfo, dataset.SegmentationSettings, scanMaskTask);
+                        xRayProcessor = new XRayProcessor(dataset.Parameters, dataset.Workspace, acquisitionParameters, cachedXRayHeaderInfo, dataset.SegmentationSettings, scanMaskTask);
+                    }
+                    catch (Exception)
+                    {
+                        scanMapsService.newXRayLocation -= ScanMapsService_newXRayLocation;
+                        ClearXRayQueue();
+                        throw;
+                    }
 
                     using (xRayProcessor)
                     {
@@ -913,7 +922,7 @@ namespace Fenvaza.Bruker.Services.AcquisitionService
         private void WaitForDetectorTemperatureInRange()
         {
             Log.Info("Waiting for detector temperature to be within range.");
-            var timer = new Stopwatch();
+            var timer = Stopwatch.StartNew();
             int calls = 0;
             while (true)
             {

@@ -40,6 +40,11 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
         private readonly ManualResetEvent initalized = new ManualResetEvent(false);
 
         /// <summary>
+        /// The failure of the background initialization, if it failed
+        /// </summary>
+        private Exception initializationException;
+
+        /// <summary>
         /// Initializes a new instance of <see cref="ImageCreationService"/>
         /// </summary>
         /// <param name="initializeSynchornously"></param>
@@ -51,7 +56,11 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
             }
             else
             {
-                Task.Factory.StartNew(Initialize);
+                Task.Factory.StartNew(Initialize).ContinueWith(task =>
+                {
+                    initializationException = task.Exception.InnerException;
+                    initalized.Set();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -76,6 +85,10 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
         public AcquisitionResults CreateImages(IAcquisitionParameters parameters, IEnumerable<QuantifiedElement> quantifiedElements, IDataSetParameters datasetParameters)
         {
             initalized.WaitOne(Timeout.Infinite);
+            if (initializationException != null)
+            {
+                throw new InvalidOperationException("Initialization of the image creation service failed", initializationException);
+            }
 
             using (Log.Performance(string.Format("Create image results for x: {0} y: {1} z: {2}", parameters.X, parameters.Y, parameters.Z)))
             {

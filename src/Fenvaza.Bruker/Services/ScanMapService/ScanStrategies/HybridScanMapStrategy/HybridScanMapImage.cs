@@ -39,9 +39,9 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStr
                                       (ushort)(rand.Next(0, 65535)), 
                                       (ushort)(rand.Next(0, 65535)), 
                                       (ushort)65535);
-            for (int row = 0; row < grain.Pixels.GetUpperBound(1); row++)
+            for (int row = 0; row <= grain.Pixels.GetUpperBound(1); row++)
             {
-                for (int col = 0; col < grain.Pixels.GetUpperBound(0); col++)
+                for (int col = 0; col <= grain.Pixels.GetUpperBound(0); col++)
                 {
                     if (grain[row, col] != 0)
                     {

@@ -48,6 +48,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStr
             
             centroidScanMap = FindCentroidLocations(fieldImage, scanMapSettings, cancellationToken, grainsImage, gridGrainsImage);
             var gridScanMap = FindGridLocations(gridGrainsImage, scanMapSettings, cancellationToken);
+            gridLocations.AddRange(gridScanMap.Locations);
             
             NewXRayLocations?.Invoke(this, new EventArgs<List<XRayLocation>>(gridLocations));
             EstimatedXRayCountChanged?.Invoke(this, EventArgs.Empty);
@@ -100,7 +101,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStr
             ScanMapImage centroidImage, 
             ScanMapImage gridGrainsImage)
         {
-            var scanMap = new ScanMap();
+            var scanMap = centroidScanMap = new ScanMap();
             
             var foundGrains = grainFinder.FindGrains(fieldImage, scanMapSettings, false, cancellationToken);
 
