@@ -34,7 +34,7 @@ namespace Fenvaza.Bruker.Tests
             LoadPlugin(sample);
             var dataset = CreateDataset("Grid", "Zr", "Si", "O");
             dataset.Parameters.ProcessingRecipe.Value = Recipe;
-            dataset.Parameters.DwellTime.Value = 0.01;
+            dataset.Parameters.DwellTime.Value = 0.05;
             var progress = new List<string>();
             dataset.AcquisitionReporter.DescriptionChanged += (s, e) => { lock (progress) progress.Add(dataset.AcquisitionReporter.Description); };
 
@@ -53,12 +53,12 @@ namespace Fenvaza.Bruker.Tests
                     Assert.AreEqual(longCount ? 1L : 0L, point[0]);
                     if (longCount)
                     {
-                        Assert.Greater(Convert.ToDouble(point[1]), 10, "the long count's live time is added to the 10 ms dwell");
+                        Assert.Greater(Convert.ToDouble(point[1]), 50, "the long count's live time is added to the 50 ms dwell");
                         Assert.GreaterOrEqual(counts, 25000, "Zircon's own target, summed over both spectra");
                     }
                     else
                     {
-                        Assert.AreEqual(10, Convert.ToDouble(point[1]), 0.5);
+                        Assert.AreEqual(50, Convert.ToDouble(point[1]), 0.5);
                         Assert.Less(counts, 20000);
                     }
                 }

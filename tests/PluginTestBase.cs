@@ -53,9 +53,15 @@ namespace Fenvaza.Bruker.Tests
             var container = typeof(FenvazaServices).GetField("serviceContainer", BindingFlags.NonPublic | BindingFlags.Static);
             FenvazaServices.SetLocationProvider(() => (IServiceLocator)container.GetValue(null));
             device = sample == null ? null : BrukerDeviceHost.Start(sample);
+            int logged;
+            lock (Log) logged = Log.Count;
             Plugin = new FenvazaModel.Fenvaza(new TestLogger(Log));
             // The load's connection test runs in the background: let it end, as it restarts the reconnection timer.
-            WaitFor(() => sample == null ? Plugin.HealthCheck.Hint == "Cannot connect to Bruker hardware" : Plugin.HealthCheck.Status == HealthStatus.Healthy);
+            WaitFor(() =>
+            {
+                lock (Log) return Log.Skip(logged).Any(l => l.Contains("Testing connection to Bruker finished"));
+            });
+            Assert.AreEqual(sample == null ? HealthStatus.Unhealthy : HealthStatus.Healthy, Plugin.HealthCheck.Status);
         }
 
         protected static void WaitFor(Func<bool> condition, int seconds = 20)
