@@ -672,7 +672,7 @@ namespace Fenvaza.Bruker.Common
             var quantifications = new ConcurrentBag<QuantifiedElement>();
 
             // wait for the element classifier to finish being created before continuing..
-            this.elementClassifierCreationTask?.Wait();
+            this.elementClassifierCreationTask.Wait();
             var maxDegreeOfParallelism = Environment.ProcessorCount;
             Parallel.ForEach(
                 measuredPointsToSave,
