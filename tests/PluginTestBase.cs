@@ -52,6 +52,9 @@ namespace Fenvaza.Bruker.Tests
             // The first commit's unit tests point the services at their stubs; the host uses the plug-in's own container.
             var container = typeof(FenvazaServices).GetField("serviceContainer", BindingFlags.NonPublic | BindingFlags.Static);
             FenvazaServices.SetLocationProvider(() => (IServiceLocator)container.GetValue(null));
+            // Under Mono each open duplex channel keeps a thread-pool thread receiving, and the sessions of earlier
+            // tests stay open: without spare threads the load's connection tasks wait for the pool to grow.
+            ThreadPool.SetMinThreads(100, 100);
             device = sample == null ? null : BrukerDeviceHost.Start(sample);
             int logged;
             lock (Log) logged = Log.Count;
