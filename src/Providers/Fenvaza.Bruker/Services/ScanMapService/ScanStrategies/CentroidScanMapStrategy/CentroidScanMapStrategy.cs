@@ -74,35 +74,35 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.CentroidScanMapS
 
             try
             {
-                sampleSegmentor.FindGrainsForDrawing(fileLoc, particleSplitterSettings, grainSegmentationSettings, cancellationToken, (foundGrains =>
+            sampleSegmentor.FindGrainsForDrawing(fileLoc, particleSplitterSettings, grainSegmentationSettings, cancellationToken, (foundGrains =>
+            {
+                var locations = new List<XRayLocation>();
+                foreach (var grain in foundGrains)
                 {
-                    var locations = new List<XRayLocation>();
-                    foreach (var grain in foundGrains)
-                    {
                    
                     
-                        var location = new XRayLocation(grain.AcquisitionPoint, grain.BoundsWithinImage, grain.Mask);
+                    var location = new XRayLocation(grain.AcquisitionPoint, grain.BoundsWithinImage, grain.Mask);
 
-                        //It appears that there are occasional duplicates (assuming due to a floating point inaccuracy). Acquiring the same point twice must be avoided,
-                        //so a point that is already present is skipped and counted as dropped. 
+                    //It appears that there are occasional duplicates (assuming due to a floating point inaccuracy). Acquiring the same point twice must be avoided,
+                    //so a point that is already present is skipped and counted as dropped. 
 
-                        if (scanMap.Locations.All(x => x.XRayCoordinate != grain.AcquisitionPoint))
-                        {
-                            locations.Add(location);
-                            scanMap.Locations.Add(location);
-                            foundXrayLocations++;
-                        }
-                        else
-                        {
-                            droppedLocations++;
-                        }
-
+                    if (scanMap.Locations.All(x => x.XRayCoordinate != grain.AcquisitionPoint))
+                    {
+                        locations.Add(location);
+                        scanMap.Locations.Add(location);
+                        foundXrayLocations++;
+                    }
+                    else
+                    {
+                        droppedLocations++;
                     }
 
-                    // Notify new xray locations.
-                    this.NewXRayLocations?.Invoke(this, new Common.EventArgs<List<XRayLocation>>(locations));
-                    GrainFinder_EstimatedXRayCountChanged(this, EventArgs.Empty);
-                }));
+                }
+
+                // Notify new xray locations.
+                this.NewXRayLocations?.Invoke(this, new Common.EventArgs<List<XRayLocation>>(locations));
+                GrainFinder_EstimatedXRayCountChanged(this, EventArgs.Empty);
+            }));
             }
             finally
             {
