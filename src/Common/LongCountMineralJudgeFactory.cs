@@ -22,7 +22,7 @@ namespace Fenvaza.Bruker.Common
         {
             ILongCountMineralJudge judge = null;
 
-            using (var mreDb = (IMreDbContext)mreDbFactory.Connect())
+            using (var mreDb = mreDbFactory.Connect())
             {
                 var dbRecipe = mreDb.RecipesList.FirstOrDefault(r => r.Name == dataSetParameters.ProcessingRecipe.Value);
 

@@ -617,10 +617,10 @@ namespace Fenvaza.Bruker.Common
 
                     this.totalAcquisitionTime = processingBatch.TileAcquisitionTime;
 
-                    var idd = this.EdsLongCountManager.IdentifyLongCountSpectra(
+                    var spectraByClassification = this.EdsLongCountManager.IdentifyLongCountSpectra(
                         processingBatch.SpectraWithXrayLocation);
 
-                    if (idd.TryGetValue(
+                    if (spectraByClassification.TryGetValue(
                             LongCountEdsProcessor.SpectraClassification.Standard, 
                             out IReadOnlyCollection<LongCountEdsProcessor.SpectraClassificationInfo> saveTheseStandardSpectra)
                         && saveTheseStandardSpectra.Any())
@@ -632,7 +632,7 @@ namespace Fenvaza.Bruker.Common
                             forceMeasuredPointsAsLongCount: false);
                     }
 
-                    if (idd.TryGetValue(
+                    if (spectraByClassification.TryGetValue(
                             LongCountEdsProcessor.SpectraClassification.LongCountButAlreadySatisfiesPhotonCountRequirement,
                             out IReadOnlyCollection<LongCountEdsProcessor.SpectraClassificationInfo> saveTheseLongCountNotRequiredSpectra)
                         && saveTheseLongCountNotRequiredSpectra.Any())
@@ -644,7 +644,7 @@ namespace Fenvaza.Bruker.Common
                             forceMeasuredPointsAsLongCount: true);
                     }
 
-                    if (idd.TryGetValue(
+                    if (spectraByClassification.TryGetValue(
                             LongCountEdsProcessor.SpectraClassification.LongCount,
                             out IReadOnlyCollection<LongCountEdsProcessor.SpectraClassificationInfo> saveTheseLongCountSpectra)
                         && saveTheseLongCountSpectra.Any())

@@ -57,13 +57,13 @@ namespace Fenvaza.Bruker.FenvazaModel
 
             datasetService = MockRepository.GenerateMock<IDatasetService>();
             var workspace = "workspace"; 
-            var garvodorDataset = new DatasetModel.Dataset(workspace);
+            var dataset = new DatasetModel.Dataset(workspace);
             datasetService
                 .Stub(i => i.CreateNewDataset(workspace))
-                .Return(garvodorDataset);
+                .Return(dataset);
             datasetService
-                .Stub(i => i.GetExistingDataset(garvodorDataset.Id, workspace))
-                .Return(new DatasetModel.Dataset(garvodorDataset.Id, workspace));
+                .Stub(i => i.GetExistingDataset(dataset.Id, workspace))
+                .Return(new DatasetModel.Dataset(dataset.Id, workspace));
             serviceLocatorStub
                 .Stub(i => i.GetService<IDatasetService>())
                 .Return(datasetService);

@@ -20,7 +20,7 @@ namespace Fenvaza.Bruker.Common.XRayProcessing
             {
                 var intAsBytes = BitConverter.GetBytes(item);
                 intAsBytes.CopyTo(bytesResult, index);
-                index += 4;
+                index += BytesPerInt;
             }
 
             return bytesResult;

@@ -1,3 +1,4 @@
+using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.FenvazaModel.DatasetModel.ResultsModel;
 using System;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel
         public List<string> Elements { get; set; } = new List<string>();
 
         // ITMS/APT/Grid scanning mode.
-        public string AcquisitionMode { get; set; } = "Grid";
+        public string AcquisitionMode { get; set; } = BrukerAcquisitionMode.Grid;
 
         public double GrainSize { get; set; } = 3e-06;
 

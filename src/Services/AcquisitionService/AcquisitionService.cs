@@ -564,10 +564,10 @@ namespace Fenvaza.Bruker.Services.AcquisitionService
 
         private Timer CreateLoggingTimer()
         {
-            var progressTimer = new Timer { AutoReset = true, Interval = 2000 };
-            progressTimer.Elapsed += (sender, args) => LogProgress();
-            progressTimer.Start();
-            return progressTimer;
+            var loggingTimer = new Timer { AutoReset = true, Interval = 2000 };
+            loggingTimer.Elapsed += (sender, args) => LogProgress();
+            loggingTimer.Start();
+            return loggingTimer;
         }
 
         private void InitializeAcquisitionSettings()
@@ -747,11 +747,11 @@ namespace Fenvaza.Bruker.Services.AcquisitionService
         {
             Log.Info("Collecting single X-ray spectrum...");
             WaitForDetectorTemperatureInRange();
-            int lifeTimeInSeconds = (int) xRayAcquisitionTime;
-            TimeSpan timeoutPeriod = TimeSpan.FromMilliseconds(Math.Max(TimeSpan.FromMinutes(1).TotalMilliseconds, lifeTimeInSeconds * 10));
+            int lifeTimeInMilliseconds = (int) xRayAcquisitionTime;
+            TimeSpan timeoutPeriod = TimeSpan.FromMilliseconds(Math.Max(TimeSpan.FromMinutes(1).TotalMilliseconds, lifeTimeInMilliseconds * 10));
 
             reliableBrukerService.ImageSetPoint(coordinate.X, coordinate.Y);
-            reliableBrukerService.StartSpectrumLifeTimeMeasurement(1, lifeTimeInSeconds);
+            reliableBrukerService.StartSpectrumLifeTimeMeasurement(1, lifeTimeInMilliseconds);
 
             Stopwatch timer = new Stopwatch();
             timer.Start();

@@ -91,10 +91,10 @@ namespace Fenvaza.Bruker.Services.ConfigurationService
         /// <returns>Value of the key</returns>
         private string Read(string key)
         {
-            KeyValueConfigurationElement key1 = _dllConfig.AppSettings.Settings[key];
-            if (key1 == null)
+            KeyValueConfigurationElement setting = _dllConfig.AppSettings.Settings[key];
+            if (setting == null)
                 return null;
-            return key1.Value;
+            return setting.Value;
         }
 
         private int ReadInt(string key, int defaultValue)

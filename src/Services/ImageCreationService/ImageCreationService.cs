@@ -148,13 +148,12 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
             {
                 color = System.Drawing.Color.FromArgb(elementcolor.Colour.A, elementcolor.Colour.R, elementcolor.Colour.G, elementcolor.Colour.B);
             }
-            var item = new AcquisitionService.Acquisition.AcquisitionResult()
+            return new AcquisitionService.Acquisition.AcquisitionResult()
             {
                 ImageFile = path,
                 Color = color,
                 ElementName = element.Name
             };
-            return item;
         }
 
         private static string CreateImageDirectory()
@@ -175,12 +174,12 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
 
             try
             {
-                var pal = bitmap.Palette;
+                var palette = bitmap.Palette;
 
                 foreach (var i in Enumerable.Range(0, 256))
-                    pal.Entries[i] = System.Drawing.Color.FromArgb(i, i, i);
+                    palette.Entries[i] = System.Drawing.Color.FromArgb(i, i, i);
 
-                bitmap.Palette = pal;
+                bitmap.Palette = palette;
                 disposeBitmap = false;
 
                 return bitmap;

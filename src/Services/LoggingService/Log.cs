@@ -11,7 +11,7 @@ namespace Fenvaza.Bruker.Services.LoggingService
 	{
 		private static ILoggingService LoggingService => FenvazaServices.Get<ILoggingService>();
 		private static IPerformanceLoggingService PerformanceLoggingService => FenvazaServices.Get<IPerformanceLoggingService>();
-		private static string regexServicenamePatter = @"^.*\\Services\\(.+?Service).*$"; //matches for example 'Fenvaza.Bruker\Services\LoggingService'
+		private static string regexServicenamePattern = @"^.*\\Services\\(.+?Service).*$"; //matches for example 'Fenvaza.Bruker\Services\LoggingService'
 
 		public static void Info(string logMessage, string originator = null, [CallerFilePath] string sourceFilePath = "")
 		{
@@ -21,9 +21,9 @@ namespace Fenvaza.Bruker.Services.LoggingService
 
 		private static string addServicename(string logMessage, string sourceFilePath)
 		{
-			if (Regex.IsMatch(sourceFilePath, regexServicenamePatter))
+			if (Regex.IsMatch(sourceFilePath, regexServicenamePattern))
 			{
-				logMessage = $"[{Regex.Match(sourceFilePath, regexServicenamePatter).Groups[1]}] {logMessage}";
+				logMessage = $"[{Regex.Match(sourceFilePath, regexServicenamePattern).Groups[1]}] {logMessage}";
 			}
 			return logMessage;
 		}

@@ -64,9 +64,8 @@ namespace Fenvaza.Bruker.Services.ReliableBrukerService
 
         public void ImageAcquireImage(int channel, bool showProgress, out ImageStream image, out ImageInfo imageInfo)
         {
-            ImageInfo imageInfo2;
+            ImageInfo imageInfo2 = default(ImageInfo);
             ImageStream image2 = null;
-            imageInfo2 = default(ImageInfo);
             Retry.Do(() => BrukerService.ImageAcquireImage(channel, showProgress, out image2, out imageInfo2));
             image = image2;
             imageInfo = imageInfo2;

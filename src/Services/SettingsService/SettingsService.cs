@@ -67,8 +67,7 @@ namespace Fenvaza.Bruker.Services.SettingsService
             lock (this)
             {
                 valuesByKey[key] = value;
-                JObject jObject = JObject.FromObject(value);
-                Write(key, jObject);
+                Write(key, JObject.FromObject(value));
             }
         }
 

@@ -66,9 +66,7 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             Log.Info($"Preparing {xrayCollectionParameters.XRayLocations.Count} xrays into batches of {xrayCollectionParameters.XRayBatchSize} for acquisition.");
             var xRayBatches = xrayCollectionParameters.XRayLocations.Batch(xrayCollectionParameters.XRayBatchSize);
             
-            var xrays = CollectXRaysInBatches(xRayBatches, xrayCollectionParameters.XRayDwellTime);
-            
-            return xrays;
+            return CollectXRaysInBatches(xRayBatches, xrayCollectionParameters.XRayDwellTime);
         }
 
         private List<CollectedXRay> CollectXRaysInBatches(IEnumerable<IEnumerable<XRayLocation>> xRayBatches, double xRayDwellTime)
@@ -123,10 +121,8 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
                 .Select(l => new XRayCoordinate { X = l.XRayCoordinate.X, Y = l.XRayCoordinate.Y })
                 .ToArray();
 
-            var spectra = brukerService.StartPointListMeasurementEx(1, sendXRayLocations.Length, coordinates,
+            return brukerService.StartPointListMeasurementEx(1, sendXRayLocations.Length, coordinates,
                 (int)(xRayDwellTime * 1000));
-
-            return spectra;
         }
 
         /// <summary>

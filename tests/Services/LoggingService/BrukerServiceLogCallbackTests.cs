@@ -9,24 +9,24 @@ namespace Fenvaza.Bruker.Services.LoggingService
     [TestFixture]
     public class BrukerServiceLogCallbackTests
     {
-        private IServiceLocator garvodorServicesStub;
+        private IServiceLocator serviceLocatorStub;
         private IConfigurationService configurationServiceStub;
         private ILoggingService loggingServiceStub;
         private BrukerServiceLogCallback logCallBackUnderTest;
 
         public BrukerServiceLogCallbackTests()
         {
-            FenvazaServices.SetLocationProvider(() => garvodorServicesStub);
+            FenvazaServices.SetLocationProvider(() => serviceLocatorStub);
         }
 
         [SetUp]
         public void SetUp()
         {
-            garvodorServicesStub = MockRepository.GenerateStub<IServiceLocator>();
+            serviceLocatorStub = MockRepository.GenerateStub<IServiceLocator>();
             configurationServiceStub = MockRepository.GenerateStub<IConfigurationService>();
-            garvodorServicesStub.Stub(b => b.GetService<IConfigurationService>()).Return(configurationServiceStub);
+            serviceLocatorStub.Stub(b => b.GetService<IConfigurationService>()).Return(configurationServiceStub);
             loggingServiceStub = MockRepository.GenerateStub<ILoggingService>();
-            garvodorServicesStub.Stub(b => b.GetService<ILoggingService>()).Return(loggingServiceStub);
+            serviceLocatorStub.Stub(b => b.GetService<ILoggingService>()).Return(loggingServiceStub);
             logCallBackUnderTest = new BrukerServiceLogCallback();
         }
 
@@ -35,7 +35,7 @@ namespace Fenvaza.Bruker.Services.LoggingService
         {
             logCallBackUnderTest = null;
             configurationServiceStub = null;
-            garvodorServicesStub = null;
+            serviceLocatorStub = null;
         }
 
         [Test]

@@ -1,4 +1,5 @@
 using Fenvaza.Interface.Dataset.Parameters;
+using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.Services.ScanMapService;
 using System;
 using System.Collections.Generic;
@@ -19,7 +20,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             }
         }
 
-        private readonly List<string> acquistionModes = new List<string>() { "Grid", "Centroid (beta)" };
+        private readonly List<string> acquistionModes = new List<string>() { BrukerAcquisitionMode.Grid, BrukerAcquisitionMode.Centroid };
 
         public DatasetParameterAcquisitionMode(Guid id) : base(id)
         {
@@ -37,9 +38,9 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
         {
             switch (Value)
             {
-                case "Grid":
+                case BrukerAcquisitionMode.Grid:
                     return ScanMode.Grid;
-                case "Centroid (beta)":
+                case BrukerAcquisitionMode.Centroid:
                     return ScanMode.Centroid;
             }
 

@@ -12,7 +12,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
                 var currentConfig = GetConfig();
                 currentConfig.BseThreshold = value;
                 SetConfig(currentConfig);
-                ValidaBseThreshold();
+                ValidateBseThreshold();
             }
         }
 
@@ -23,7 +23,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             IsValidHint = string.Empty;
         }
 
-        private void ValidaBseThreshold()
+        private void ValidateBseThreshold()
         {
             if(Value < 0)
             {

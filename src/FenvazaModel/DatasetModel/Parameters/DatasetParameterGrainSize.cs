@@ -14,7 +14,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
                 var currentConfig = GetConfig();
                 currentConfig.GrainSize = value;
                 SetConfig(currentConfig);
-                ValidaGrainSize();
+                ValidateGrainSize();
             }
         }
 
@@ -27,7 +27,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             IsValidHint = string.Empty;
         }
 
-        private void ValidaGrainSize()
+        private void ValidateGrainSize()
         {
             if (Value < configurationService.MinimumGrainSizeInMicrons / 1e6)
             {

@@ -12,7 +12,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
                 var currentConfig = GetConfig();
                 currentConfig.ProcessingRecipe = value;
                 SetConfig(currentConfig);
-                ValidaProcessingRecipSize();
+                ValidateProcessingRecipe();
             }
         }
 
@@ -23,7 +23,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             IsValidHint = string.Empty;
         }
 
-        private void ValidaProcessingRecipSize()
+        private void ValidateProcessingRecipe()
         {
         }
     }

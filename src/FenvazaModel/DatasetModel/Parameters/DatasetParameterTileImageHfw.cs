@@ -12,7 +12,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
                 var currentConfig = GetConfig();
                 currentConfig.TileImageHfw = value;
                 SetConfig(currentConfig);
-                ValidaTileImageHfw();
+                ValidateTileImageHfw();
             }
         }
 
@@ -23,7 +23,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             IsValidHint = string.Empty;
         }
 
-        private void ValidaTileImageHfw()
+        private void ValidateTileImageHfw()
         {
             if (Value <= 0)
             {

@@ -12,7 +12,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
                 var currentConfig = GetConfig();
                 currentConfig.XRaySpacing = value;
                 SetConfig(currentConfig);
-                ValidaXRaySpacing();
+                ValidateXRaySpacing();
             }
         }
 
@@ -23,7 +23,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             IsValidHint = string.Empty;
         }
 
-        private void ValidaXRaySpacing()
+        private void ValidateXRaySpacing()
         {
             if (Value < 0.00000010)
             {

@@ -95,10 +95,10 @@ namespace Fenvaza.Bruker.Services.AcquisitionService.Types
             }
 
             var processingTimeMilliseconds = 0d;
-            var maxD0P = Environment.ProcessorCount;
+            var maxDegreeOfParallelism = Environment.ProcessorCount;
 
             Parallel.For(0, batchSpectra.Count,
-                new ParallelOptions() { MaxDegreeOfParallelism = maxD0P },
+                new ParallelOptions() { MaxDegreeOfParallelism = maxDegreeOfParallelism },
                 i =>
                 {
                     var startTime = DateTime.Now;
@@ -129,9 +129,9 @@ namespace Fenvaza.Bruker.Services.AcquisitionService.Types
                         new SpectraClassificationInfo(i, spectrumWithLocation, minimumPhotonCountTarget));
 
                     var endTime = DateTime.Now;
-                    var elapsedMilliseconds = endTime.Subtract(startTime);
+                    var elapsedTime = endTime.Subtract(startTime);
 
-                    InterlockedExtensions.Add(ref processingTimeMilliseconds, elapsedMilliseconds.TotalMilliseconds);
+                    InterlockedExtensions.Add(ref processingTimeMilliseconds, elapsedTime.TotalMilliseconds);
                 });
 
             var result = SortSpectraIntoOriginalOrder(spectra);

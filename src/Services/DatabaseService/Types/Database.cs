@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using Fenvaza.Bruker.Common;
 using Fenvaza.Bruker.Services.LoggingService;
 using Fenvaza.Bruker.Services.ScanMapService;
 using Fei.Applications.NanoMineral.BasicTypes;
@@ -72,7 +73,7 @@ namespace Fenvaza.Bruker.Services.DatabaseService.Types
 
             if (!Enum.TryParse(measurementMode, out TileSet.MeasurementModes measurementModesParsed))
             {
-                if (measurementMode == "Centroid (beta)")
+                if (measurementMode == BrukerAcquisitionMode.Centroid)
                 {
                     measurementModesParsed = TileSet.MeasurementModes.PseudoPeak;
                 }

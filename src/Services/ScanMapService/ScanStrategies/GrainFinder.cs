@@ -70,7 +70,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies
                 progress.Report("Looking for particles...");
             
             var fragmentAndGrainLut = new Dictionary<IParticleFragment<byte>, List<GrainRegion>>();
-            var minGrainSize = (double)configurationService.MinimumGrainSizeInMicrons;
+            var minGrainSize = configurationService.MinimumGrainSizeInMicrons;
             var currMinGrainSize = minGrainSize;
             if (useSetGrainSize)
                 currMinGrainSize = Math.Max(currMinGrainSize, scanMapSettings.GrainSizeInMicrons);
@@ -167,11 +167,11 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies
         
         public XRayLocation GetXRayLocationForGrain(IParticleFragment<byte> particle, GrainRegion grain)
         {
-            var XrayLocationRelativeToGrainArea = centroidFactory.FindInteriorCentroid(grain.Pixels, particle.BsePixels,
+            var xrayLocationRelativeToGrainArea = centroidFactory.FindInteriorCentroid(grain.Pixels, particle.BsePixels,
                 new Size(grain.Width, grain.Height));
             var xrayLocation = new Point(
-                particle.Left + grain.Bounds.Left + XrayLocationRelativeToGrainArea.X,
-                particle.Top + grain.Bounds.Top + XrayLocationRelativeToGrainArea.Y);
+                particle.Left + grain.Bounds.Left + xrayLocationRelativeToGrainArea.X,
+                particle.Top + grain.Bounds.Top + xrayLocationRelativeToGrainArea.Y);
             
             var grainBounds = new Rectangle
             {

@@ -47,7 +47,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies
                 {
                     for (int xOffset = 0; xOffset < region.RepresentedRegion.Width; xOffset++)
                     {
-                        Image.Set((int)yStart + yOffset, (int)xStart + xOffset, coloredRegionColor);
+                        Image.Set(yStart + yOffset, xStart + xOffset, coloredRegionColor);
                     }
                 }
             }

@@ -27,7 +27,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.CentroidScanMapS
             sampleSegmentor = new SampleSegmentor();
         }
 
-        private void GrainFinder_EstimatedXRayCountChanged(object sender, EventArgs e)
+        private void OnEstimatedXRayCountChanged(object sender, EventArgs e)
         {
             EstimatedXRayCountChanged?.Invoke(this, EventArgs.Empty);
         }
@@ -101,7 +101,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.CentroidScanMapS
 
                 // Notify new xray locations.
                 this.NewXRayLocations?.Invoke(this, new Common.EventArgs<List<XRayLocation>>(locations));
-                GrainFinder_EstimatedXRayCountChanged(this, EventArgs.Empty);
+                OnEstimatedXRayCountChanged(this, EventArgs.Empty);
             }));
             }
             finally

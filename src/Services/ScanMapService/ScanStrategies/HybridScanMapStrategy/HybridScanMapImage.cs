@@ -24,10 +24,10 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStr
         public Mat DrawGrains(List<ImageProcessing.ParticleProcessing.GrainRegion> grains)
         {
             Log.Info($"Drawing {grains.Count} grains into one scan map image");
-            int i_ = 0;
+            int grainIndex = 0;
             foreach (var grain in grains)
             {
-                DrawGrainRegion(grain,i_++);
+                DrawGrainRegion(grain,grainIndex++);
             }
             Image.SaveImage("./hybrid.tif");
             return Image;
@@ -38,7 +38,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.HybridScanMapStr
             var rgba = new Vec4w((ushort)(rand.Next(0, 65535)), 
                                       (ushort)(rand.Next(0, 65535)), 
                                       (ushort)(rand.Next(0, 65535)), 
-                                      (ushort)65535);
+                                      65535);
             for (int row = 0; row <= grain.Pixels.GetUpperBound(1); row++)
             {
                 for (int col = 0; col <= grain.Pixels.GetUpperBound(0); col++)
