@@ -116,6 +116,18 @@ namespace Fenvaza.Bruker.Tests
             CollectionAssert.AreEqual(hint == null ? new string[0] : new[] { hint }, parameters.ValidationErrors);
         }
 
+        [Test]
+        public void Elements_WithANullEntry_AreInvalidWithTheNameHint()
+        {
+            LoadPlugin(null);
+            var elements = Plugin.CreateDataset(Workspace).Parameters.Elements;
+
+            elements.SetElements(new List<string> { "Si", null });
+
+            Assert.IsFalse(elements.IsValid);
+            Assert.AreEqual("'' is an invalid element. An element needs a name\n", elements.IsValidHint);
+        }
+
         [TestCase(-0.5, 0.0)]
         [TestCase(1.5, 1.0)]
         [TestCase(0.25, 0.25)]

@@ -56,6 +56,22 @@ namespace Fenvaza.Bruker.Tests
         }
 
         [Test]
+        public void ServiceLocator_InitializationFails_ANewLoadOnAnotherThreadInitializes()
+        {
+            var locator = new ServiceLocator();
+            var fail = true;
+            locator.RegisterService<List<int>>(() => fail ? throw new InvalidOperationException("no MRE database") : new List<int>());
+            Assert.Throws<InvalidOperationException>(() => locator.InitializeServices());
+
+            fail = false;
+            var load = new Thread(locator.InitializeServices) { IsBackground = true };
+            load.Start();
+
+            Assert.IsTrue(load.Join(5000), "the failed initialisation released the service locator");
+            Assert.IsTrue(locator.IsServicesInitialized);
+        }
+
+        [Test]
         public void About_NamesThePlugin()
         {
             LoadPlugin(null);

@@ -69,6 +69,7 @@ namespace FenvazaHost
         private static void SetParameter(IDataSetParameters parameters, string argument)
         {
             var parts = argument.Split(new[] { '=' }, 2);
+            if (parts.Length < 2) throw new ArgumentException("Expected Name=value, not " + argument);
             var parameter = parameters.GetType().GetProperty(parts[0])?.GetValue(parameters)
                 ?? throw new ArgumentException("Unknown dataset parameter " + parts[0]);
             if (parameter is IElements elements)

@@ -702,7 +702,10 @@ namespace Fenvaza.Bruker.Common
                 },
                 (totalProcessingTimesFromThreads) =>
                 {
-                    this.classifyElementsTotalTime += totalProcessingTimesFromThreads;
+                    lock (this.processingQueueLock)
+                    {
+                        this.classifyElementsTotalTime += totalProcessingTimesFromThreads;
+                    }
                 });
 
             if (this.stopping)
@@ -711,7 +714,9 @@ namespace Fenvaza.Bruker.Common
                 return;
             }
 
+            var saveQuantificationsStart = DateTime.Now;
             database.SaveMeasuredPoints(measuredPointsToSave.Select(mpw => mpw.MeasuredPoint).ToList(), quantifications.ToList());
+            this.saveQuantificationsTotalTime += (DateTime.Now - saveQuantificationsStart);
 
             // ReSharper disable once ImplicitlyCapturedClosure
             quantifications.ForEach(element => this.elementQuantResults.AddLast(element));

@@ -137,7 +137,14 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel
         public void Stop()
         {
             LoggingService.Log.Info("Stop acquisition");
-            cancellationSource?.Cancel();
+            try
+            {
+                cancellationSource?.Cancel();
+            }
+            catch (ObjectDisposedException)
+            {
+                // The acquisition has just ended: there is nothing left to stop.
+            }
         }
 
         public ISetupResults Setup()

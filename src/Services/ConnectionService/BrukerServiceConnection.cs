@@ -52,6 +52,8 @@ namespace Fenvaza.Bruker.Services.ConnectionService
         /// </summary>
         public void ConnectToService()
         {
+            BrukerServiceClient client = null;
+            IBrukerService channel = null;
             try
             {
                 var binding = new NetTcpBinding()
@@ -76,8 +78,8 @@ namespace Fenvaza.Bruker.Services.ConnectionService
 
                 var remoteAddress = new EndpointAddress(ConnectionPoint);
 
-                BrukerServiceClient client = new BrukerServiceClient(new BrukerServiceLogCallback(), binding, remoteAddress);
-                IBrukerService channel = client.ChannelFactory.CreateChannel();
+                client = new BrukerServiceClient(new BrukerServiceLogCallback(), binding, remoteAddress);
+                channel = client.ChannelFactory.CreateChannel();
                 ((IClientChannel)channel).Closed += BrukerServiceConnection_Closed;
                 ((IClientChannel)channel).Faulted += BrukerServiceConnection_Faulted;
                 ((IClientChannel)channel).Open();
@@ -87,7 +89,10 @@ namespace Fenvaza.Bruker.Services.ConnectionService
                 BrukerService = channel;
             }
             catch (Exception)
-            {}
+            {
+                ((IClientChannel)channel)?.Abort();
+                client?.ChannelFactory.Abort();
+            }
         }
 
         /// <summary>

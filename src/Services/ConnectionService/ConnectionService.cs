@@ -257,6 +257,11 @@ namespace Fenvaza.Bruker.Services.ConnectionService
                     IsConnected = true;
                     // Perform a check for a connection event and clean-up connections
                     currentServiceConnection.IsConnectedChanged += BrukerServiceConnection_IsConnectedChanged;
+                    // The other checks go on: the channels that they open later are closed as they end.
+                    foreach (var otherCheck in connectionResults.Where(check => !check.IsCompleted))
+                    {
+                        otherCheck.ContinueWith(check => CleanUpUnusedChannels(new List<IBrukerServiceConnection> { check.Result.Item2 }), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    }
                     return true;
                 }
 

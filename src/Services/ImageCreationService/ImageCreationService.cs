@@ -142,6 +142,8 @@ namespace Fenvaza.Bruker.Services.ImageCreationService
 
                 Log.Info("Processed image saved at " + path);
             }
+            mat16.Dispose();
+            mat8.Dispose();
 
             System.Drawing.Color color = System.Drawing.Color.Gray;
             if (elementcolor is object)

@@ -14,6 +14,7 @@ namespace Fenvaza.Bruker.Services.ReliableBrukerService
 
         public void Dispose()
         {
+            Retry.IsRetryingChanged -= Retry_IsRetryingChanged;
             BrukerService?.Dispose();
         }
 

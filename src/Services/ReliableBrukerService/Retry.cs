@@ -47,6 +47,7 @@ namespace Fenvaza.Bruker.Services.ReliableBrukerService
                 {
                     if (attempted > 0)
                     {
+                        IsRetrying = true;
                         Thread.Sleep(RetryInterval);
                     }
 
@@ -78,8 +79,6 @@ namespace Fenvaza.Bruker.Services.ReliableBrukerService
                         LoggingService.Log.Info($"<Retry.Do Cancellation is required. Stopping retry...");
                         throw new OperationCanceledException(CancellationToken);
                     }
-
-                    IsRetrying = true;
 
                     exceptions.Add(ex);
                     LoggingService.Log.Warn($"<Retry.Do> Bruker service call fault. IsConnected: {connectionService.IsConnected}, Attempt {attempted + 1}/{MaxAttemptCount}, Retrying in {RetryInterval}...", ex);

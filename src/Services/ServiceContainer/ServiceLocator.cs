@@ -90,6 +90,8 @@ namespace Fenvaza.Bruker.Services.ServiceContainer
         public void InitializeServices()
         {
             serviceInitializationMutex.WaitOne();
+            try
+            {
             lock (registeredServices)
             {
                 foreach (var registeredService in registeredServices)
@@ -116,7 +118,11 @@ namespace Fenvaza.Bruker.Services.ServiceContainer
             }
 
             OnServicesIntitialized();
-            serviceInitializationMutex.ReleaseMutex();
+            }
+            finally
+            {
+                serviceInitializationMutex.ReleaseMutex();
+            }
         }
 
         public event EventHandler ServicesIntitialized;

@@ -177,6 +177,10 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             {
                 brukerService = connectionService.GetBrukerService();
             }
+            else
+            {
+                brukerService = null;
+            }
         }
 
         private void EnabledDetectorCoolingIfDisabled()

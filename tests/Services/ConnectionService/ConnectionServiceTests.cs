@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using BrukerService.Interface;
 using NUnit.Framework;
 using Rhino.Mocks;
@@ -117,6 +118,30 @@ namespace Fenvaza.Bruker.Services.ConnectionService
             Assert.IsTrue(connectionChangedRaised, "Connection changed expected to be raised");
             Assert.AreEqual(1, connectChangeRaisedCount, "Connection changed expected to be raised once on a successful connection");
 
+        }
+
+        [Test]
+        public void Connect_OtherEndpointsConnectLater_TheirChannelsAreClosed()
+        {
+            var lateService = MockRepository.GenerateStub<IBrukerService>();
+            var lateConnection = MockRepository.GenerateStub<IBrukerServiceConnection>();
+            bool lateConnected = false, lateDisposed = false;
+            lateConnection.Stub(x => x.ConnectToService()).WhenCalled(p => { Thread.Sleep(500); lateConnected = true; });
+            lateConnection.Stub(x => x.IsConnected).WhenCalled(p => p.ReturnValue = lateConnected);
+            lateConnection.Stub(x => x.BrukerService).Return(lateService);
+            lateConnection.Stub(x => x.ConnectToHardware()).Return(true);
+            lateService.Stub(x => x.Dispose()).WhenCalled(p => lateDisposed = true);
+
+            var connections = 0;
+            var factory = MockRepository.GenerateStub<IBrukerServiceConnectionFactory>();
+            factory.Stub(x => x.CreateBrukerServiceConnection(Arg<string>.Is.Anything))
+                .WhenCalled(p => p.ReturnValue = connections++ == 0 ? StubFullyConnectedBrukerConnection() : lateConnection);
+
+            IConnectionService toTest = new ConnectionService(factory);
+            toTest.Connect();
+
+            Assert.That(toTest.IsConnected, "the first endpoint to connect is used");
+            Assert.That(() => lateDisposed, Is.True.After(3000, 50), "channels of the other endpoints that connect later must be disposed");
         }
     }
 }

@@ -109,7 +109,9 @@ namespace Fenvaza.Bruker.Services.ScanMapService
         [Test]
         public virtual void GridMapHasCorrectLocationCount()
         {
-            var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "./testBSEImage.tif")));
+            using (var image = Image.FromFile(Path.Combine(testImagedir, "./testBSEImage.tif")))
+            using (var bitmap = new Bitmap(image))
+            {
             var cancellationToken = new CancellationTokenSource().Token;
             var scanMapSettings = new ScanMapSettings
             {
@@ -121,6 +123,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService
             };
             var scanMap = scanMapService.GetScanMap(bitmap, scanMapSettings, cancellationToken, null);
             Assert.AreEqual(25, scanMap.Locations.Count);
+            }
         }
 
         [Test]
@@ -131,7 +134,9 @@ namespace Fenvaza.Bruker.Services.ScanMapService
         [TestCase(0, 100)]
         public void BSEThresholdUsed_GridMode(double threshold, int expectedPoints)
         {
-            var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "testBSEShades_100-75-50-25-0.tif")));
+            using (var image = Image.FromFile(Path.Combine(testImagedir, "testBSEShades_100-75-50-25-0.tif")))
+            using (var bitmap = new Bitmap(image))
+            {
             var cancellationToken = new CancellationTokenSource().Token;
             var scanMapSettings = new ScanMapSettings
             {
@@ -143,13 +148,16 @@ namespace Fenvaza.Bruker.Services.ScanMapService
             };
             var scanMap = scanMapService.GetScanMap(bitmap, scanMapSettings, cancellationToken, null);
             Assert.AreEqual(expectedPoints, scanMap.Locations.Count, string.Format("Expected {0} xray locations but returned {1} locations in grid mode.", expectedPoints, scanMap.Locations.Count));
+            }
         }
         [Test]
         [ManualTest]
         [Ignore("Produces different results when run in parallel with other scanmap tests")]
         public virtual void CentroidMapProducesExpectedImage()
         {
-            var bitmap = new Bitmap(Image.FromFile(Path.Combine(testImagedir, "testBSEImage3.tif")));
+            using (var image = Image.FromFile(Path.Combine(testImagedir, "testBSEImage3.tif")))
+            using (var bitmap = new Bitmap(image))
+            {
             var cancellationToken = new CancellationTokenSource().Token;
             var scanMapSettings = new ScanMapSettings
             {
@@ -162,6 +170,7 @@ namespace Fenvaza.Bruker.Services.ScanMapService
             var scanMap = scanMapService.GetScanMap(bitmap, scanMapSettings, cancellationToken, null);
             string pathToExpectedOutput = string.Concat(Path.Combine(TestContext.CurrentContext.TestDirectory, "testBSEImage3_centroidExpectedOutput"), ".tif");
             AreImagesSame(Cv2.ImRead(pathToExpectedOutput, ImreadModes.Unchanged), scanMap.ScanMapImages[0].Image);
+            }
         }
 
         private void AreImagesSame(OpenCvSharp.Mat expectedImage, OpenCvSharp.Mat image)

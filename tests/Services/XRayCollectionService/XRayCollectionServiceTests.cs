@@ -173,5 +173,21 @@ namespace Fenvaza.Bruker.Services.XRayCollectionService
             Assert.Throws<BrukerServiceNotReadyException>(() => service.CollectXRays(collectionParams),
                 "expected a BrukerServiceNotReadyException when the bruker service is not connected or setup yet.");
         }
+
+        [Test]
+        public void ExpectExceptionWhenBrukerConnectionLost()
+        {
+            var connected = true;
+            connectionServiceStub.Stub(cs => cs.IsConnected).WhenCalled(p => p.ReturnValue = connected);
+            connectionServiceStub.Stub(cs => cs.GetBrukerService()).Return(brukerServiceStub);
+            var locations = new List<XRayLocation>{new XRayLocation(new Point(0, 0), new Rectangle(0, 0, 1, 1), null)};
+            IXRayCollectionService service = CreateServiceUnderTest();
+
+            connected = false;
+            connectionServiceStub.Raise(cs => cs.IsConnectedChanged += null, connectionServiceStub, null);
+
+            Assert.Throws<BrukerServiceNotReadyException>(() => service.CollectXRays(new XRayCollectionParameters(locations, 1, 0.000001)),
+                "expected a BrukerServiceNotReadyException once the connection to the bruker service is lost.");
+        }
     }
 }

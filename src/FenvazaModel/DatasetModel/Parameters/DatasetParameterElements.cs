@@ -37,7 +37,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.Parameters
             var isValid = true;
             foreach (var element in GetElements().ToList())
             {
-                if (element.Length > 2)
+                if (element?.Length > 2)
                 {
                     IsValidHint += "'" + element + "' is an invalid element. No element has over 2 characters in it's name\n";
                     isValid = false;

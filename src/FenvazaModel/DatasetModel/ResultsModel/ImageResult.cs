@@ -28,7 +28,7 @@ namespace Fenvaza.Bruker.FenvazaModel.DatasetModel.ResultsModel
             {
                 using (var md5 = MD5.Create())
                 {
-                    var hasheableString = ImagePath + Metadata?.ToString() + ChannelId.ToString() + Id.ToString();
+                    var hasheableString = ImagePath + (Metadata == null ? null : string.Join(",", Metadata)) + ChannelId.ToString() + Id.ToString();
                     var bytes = Encoding.UTF8.GetBytes(hasheableString);
                     md5.ComputeHash(bytes);
                     return Convert.ToBase64String(md5.Hash);

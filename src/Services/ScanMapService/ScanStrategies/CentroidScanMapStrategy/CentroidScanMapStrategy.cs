@@ -86,11 +86,11 @@ namespace Fenvaza.Bruker.Services.ScanMapService.ScanStrategies.CentroidScanMapS
                     //It appears that there are occasional duplicates (assuming due to a floating point inaccuracy). Acquiring the same point twice must be avoided,
                     //so a point that is already present is skipped and counted as dropped. 
 
+                    foundXrayLocations++;
                     if (scanMap.Locations.All(x => x.XRayCoordinate != grain.AcquisitionPoint))
                     {
                         locations.Add(location);
                         scanMap.Locations.Add(location);
-                        foundXrayLocations++;
                     }
                     else
                     {
